@@ -1,6 +1,5 @@
-// Stand-in for ScriptHookVDotNet v3 (GTA V script host API): GTA.Native natives, answered by handlers that the world registers.
+// Stand-in for ScriptHookVDotNet v3 (GTA V script host API): GTA.Native natives, answered by the handlers in World.Natives.
 using System;
-using System.Collections.Generic;
 
 namespace GTA.Native
 {
@@ -13,6 +12,7 @@ namespace GTA.Native
 
     public class InputArgument
     {
+        /// <summary>The value as the script passed it; an entity is passed as its handle, as the host does.</summary>
         public object Value { get; }
         public InputArgument(object value) { Value = value; }
         public static implicit operator InputArgument(bool value) { return new InputArgument(value); }
@@ -24,6 +24,7 @@ namespace GTA.Native
 
     public class OutputArgument : IDisposable
     {
+        /// <summary>Written by the native's handler.</summary>
         public object Result { get; set; }
         public T GetResult<T>() { return Result == null ? default(T) : (T)Result; }
         public void Dispose() { }
@@ -31,13 +32,10 @@ namespace GTA.Native
 
     public static class Function
     {
-        /// <summary>The world's answer to each native; a native with no handler does nothing and answers default.</summary>
-        public static readonly Dictionary<Hash, Func<object[], object>> Handlers = new Dictionary<Hash, Func<object[], object>>();
-
         static object Invoke(Hash hash, InputArgument[] arguments)
         {
             object[] args = Array.ConvertAll(arguments, a => a?.Value);
-            return Handlers.TryGetValue(hash, out Func<object[], object> h) ? h(args) : null;
+            return World.Natives.TryGetValue(hash, out Func<object[], object> handler) ? handler(args) : null;
         }
 
         public static T Call<T>(Hash hash, params InputArgument[] arguments)

@@ -3,17 +3,28 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Runtime.CompilerServices;
+using System.Windows.Forms;
+
+[assembly: InternalsVisibleTo("ScriptHookVDotNet3.Runner")]
 
 namespace GTA
 {
     public abstract class Script
     {
         public event EventHandler Tick;
+        public event KeyEventHandler KeyDown;
+        public event KeyEventHandler KeyUp;
+        public event EventHandler Aborted;
+        /// <summary>Milliseconds between two ticks; 0 ticks every frame.</summary>
         public int Interval { get; set; }
 
-        /// <summary>Raised by the host runner once per tick.</summary>
-        public void RaiseTick() { Tick?.Invoke(this, EventArgs.Empty); }
+        // Raised by the host runner.
+        internal void RaiseTick() { Tick?.Invoke(this, EventArgs.Empty); }
+        internal void RaiseKey(KeyEventArgs e, bool down) { (down ? KeyDown : KeyUp)?.Invoke(this, e); }
+        internal void RaiseAborted() { Aborted?.Invoke(this, EventArgs.Empty); }
 
+        /// <summary>The runner ticks every script on one thread, so waiting holds up the whole frame, as a short pause.</summary>
         public static void Wait(int ms) { if (ms > 0) System.Threading.Thread.Sleep(ms); }
     }
 
