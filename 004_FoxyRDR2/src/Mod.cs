@@ -103,6 +103,7 @@ namespace FoxyRDR2
 
             try { DibujarAviso(ahora); }
             catch { }
+            try { DibujarNombres(); } catch { }
 
             // The second test also fires when the clock is below the last mark, so a TickCount
             // wrap never stalls this timer. With the mark at 0, the first tick fires at once.
@@ -281,7 +282,7 @@ namespace FoxyRDR2
             if (accion == "ping") return "pong";
 
             Ped yo = Yo();
-            if (yo == null || Estado() != "partida") throw new Fallo("no hay partida (menu, cargando o cinematica)");
+            if (yo == null || Estado() == "menu") throw new Fallo("no hay partida (menu, cargando o cinematica)");
 
             if (accion == "aviso")
                 return Aviso(dato, nombre);
@@ -795,6 +796,7 @@ namespace FoxyRDR2
 
         private string SinGravedad(Ped yo, int seg)
         {
+            Quitar("singravedad");   // si habia otro, se deshace antes
             // Los peatones cercanos tambien flotan.
             var otros = new List<int>();
             foreach (Ped p in Cercanos(yo))
@@ -1177,7 +1179,7 @@ namespace FoxyRDR2
 
         private Ped Crear(PedHash hash, Vector3 pos, bool enemigo, string nombre)
         {
-            // At the limit, the oldest live creation is deleted before a new one is made.
+            // At the limit, the oldest live non-vehicle creation is deleted before a new one is made.
             if (Cuantos(false) >= MaxPeds) LimpiarCreados(0, false, 1);   // la mas antigua va primero
 
             Model m = new Model(hash);
@@ -1474,7 +1476,7 @@ namespace FoxyRDR2
                 case "canon": h = (VehicleHash)749266870u; break;
                 default: throw new Fallo("vehiculo desconocido");
             }
-            if (Cuantos(true) >= MaxVehiculos) LimpiarCreados(0, true, 1);
+            if (Cuantos(true) >= MaxVehiculos) LimpiarCreados(0, false, 1, true);
             Vehicle v = World.CreateVehicle(h, Delante(yo, 7f), yo.Heading);
             if (v == null || !v.Exists()) throw new Fallo("no se pudo crear " + cual);
             creados.Add(new Creado { Target = v, Fin = Environment.TickCount + VidaCreadoMs, EsVehiculo = true });
@@ -1747,7 +1749,7 @@ namespace FoxyRDR2
 
         // forzar > 0: se borran hasta ese numero aunque no hayan caducado, para no
         // pasar del limite de lo que crea Foxy. Van primero los mas antiguos.
-        private void LimpiarCreados(int ahora, bool todo, int forzar)
+        private void LimpiarCreados(int ahora, bool todo, int forzar, bool vehiculos = false)
         {
             if (ahora == 0) ahora = Environment.TickCount;
             for (int i = 0; i < creados.Count; i++)
@@ -1762,7 +1764,7 @@ namespace FoxyRDR2
                 // forzar is used up only by live entries that have not expired. Dead or expired
                 // entries go anyway. The list is in creation order, so the oldest live entries are
                 // removed first.
-                if (!borrar && forzar > 0) { borrar = true; forzar--; }
+                if (!borrar && forzar > 0 && c.EsVehiculo == vehiculos) { borrar = true; forzar--; }
                 if (borrar)
                 {
                     if (vivo) { try { c.Target.Delete(); } catch { } }
