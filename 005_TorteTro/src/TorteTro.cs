@@ -9,6 +9,7 @@ using Photon.Pun;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
+using Foxy;
 
 // TorteTro: lee ordenes de foxy/foxy_entrada.txt y anota en foxy/foxy_salida.txt el numero de la
 // ultima que ha hecho. Tambien deja un rastro en foxy_log.txt y en LogOutput.log de BepInEx.

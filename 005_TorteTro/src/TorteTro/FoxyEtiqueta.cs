@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
 
-namespace TorteTro
+namespace Foxy
 {
     // Etiqueta flotante de texto por encima de un personaje (3D).
     public class FoxyEtiqueta : MonoBehaviour
