@@ -141,7 +141,6 @@ namespace FranklinTerritoryMod
             // Spawn count is kept, so a cleared wave still reads as staffed until the next spawn
             // overwrites it.
             _encounterTargetCount.Remove(territoryId);
-            _awaitingArrival.Remove(territoryId);
         }
 
 

@@ -146,6 +146,7 @@ namespace FranklinTerritoryMod
                             return;
                         }
                         bool ok = campaign.SkipDay(territory.Id);
+                        if (ok && territories.GetState(territory.Id).Campaign == CampaignStage.Captured) return;
                         if (ok)
                         {
                             Function.Call(Hash.SET_NEW_WAYPOINT, territory.Position.X, territory.Position.Y);

@@ -52,6 +52,7 @@ namespace FranklinTerritoryMod
             // real save has loaded.
             if (_save.ApplyOverrideIfPresent())
                 _save.Save();   // bake it into the real store
+            _overlay.RefreshAllBlips();
 
             // Every meaningful change marks the store dirty.
             _campaign.StageChanged += (d, stage) => _save.MarkDirty();
@@ -111,6 +112,7 @@ namespace FranklinTerritoryMod
         {
             _campaign.CleanupAllEncounters();
             _territories.ResetAll();
+            _overlay.RefreshAllBlips();
             _recruitment.ResetCrewLost();
             _rewards.ResetCompletion();
             FranklinModSettings.IncomeMultiplier = 1f;

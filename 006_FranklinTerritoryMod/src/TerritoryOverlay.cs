@@ -18,7 +18,8 @@ namespace FranklinTerritoryMod
     ///     its encounter is actually active.
     ///   - Idle enemy territory: the faction's color, dimmer and never flashing.
     /// Wired to every CampaignManager progress event (stage change / capture / encounter cleared /
-    /// pause) so each blip is refreshed as soon as its territory changes.
+    /// pause) so each blip is refreshed as soon as its territory changes; a restart or a load, which
+    /// raise no event, refresh them all.
     /// </summary>
     public sealed class TerritoryOverlay
     {
@@ -154,6 +155,8 @@ namespace FranklinTerritoryMod
             ApplyState(blip, def);
             _blips[def.Id] = blip;
         }
+
+        public void RefreshAllBlips() { foreach (var id in _blips.Keys) RefreshBlip(id); }
 
         void RefreshBlip(string territoryId)
         {
