@@ -670,7 +670,7 @@ public class TorteTro : BaseUnityPlugin
         if (cual == "extra")
         {
             c.AddExtraStamina(Mathf.Clamp(porciento, 1f, 100f) / 100f);
-            return "aguante extra +" + porciento + " % (tiene " + Mathf.RoundToInt(c.data.extraStamina * 100f) + " %)";
+            return "aguante extra +" + Mathf.Clamp(porciento, 1f, 100f) + " % (tiene " + Mathf.RoundToInt(c.data.extraStamina * 100f) + " %)";
         }
         c.AddStamina(1f);
         return "aguante lleno";
@@ -685,7 +685,7 @@ public class TorteTro : BaseUnityPlugin
             Character actual = Yo();
             if (actual != null) Poner(actual, "infiniteStam", false);
         });
-        return "aguante infinito " + seg + " s";
+        return "aguante infinito " + Mathf.Clamp(seg, 1f, 300f) + " s";
     }
 
     string Invencible(Character c, float seg)
@@ -696,7 +696,7 @@ public class TorteTro : BaseUnityPlugin
             Character actual = Yo();
             if (actual != null) Poner(actual, "statusesLocked", false);
         });
-        return "invencible " + seg + " s";
+        return "invencible " + Mathf.Clamp(seg, 1f, 300f) + " s";
     }
 
     string Velocidad(Character c, float veces, float seg)
@@ -709,7 +709,7 @@ public class TorteTro : BaseUnityPlugin
             // Restores to 1, not to whatever the modifier was before the order.
             if (actual != null) actual.refs.movement.movementModifier = 1f;
         });
-        return "velocidad x" + veces + " " + seg + " s";
+        return "velocidad x" + veces + " " + Mathf.Clamp(seg, 1f, 300f) + " s";
     }
 
     string Salto(Character c, float veces, float seg)
@@ -726,7 +726,7 @@ public class TorteTro : BaseUnityPlugin
             Character actual = Yo();
             if (actual != null && saltoNormal > 0f) actual.refs.movement.jumpImpulse = saltoNormal;
         });
-        return "salto x" + veces + " " + seg + " s";
+        return "salto x" + veces + " " + Mathf.Clamp(seg, 1f, 300f) + " s";
     }
 
     string Ciego(Character c, float seg)
@@ -741,7 +741,7 @@ public class TorteTro : BaseUnityPlugin
     string Tumbar(Character c, float seg)
     {
         Llamar(c, "Fall", Mathf.Clamp(seg, 0.5f, 10f), 0f);
-        return "tumbado " + seg + " s";
+        return "tumbado " + Mathf.Clamp(seg, 0.5f, 10f) + " s";
     }
 
     string Lanzar(Character c, string hacia)
@@ -884,7 +884,7 @@ public class TorteTro : BaseUnityPlugin
         if (!Scoutmaster.GetPrimaryScoutmaster(out sm) || sm == null) throw new Fallo("no hay Scoutmaster en esta partida");
         Llamar(sm, "SetCurrentTarget", c, Mathf.Clamp(seg, 10f, 180f));
         Etiqueta(sm.gameObject, quien, 0.9f, Mathf.Clamp(seg, 10f, 180f));
-        return "scoutmaster " + seg + " s";
+        return "scoutmaster " + Mathf.Clamp(seg, 10f, 180f) + " s";
     }
 
     Vector3 Cerca(Character c, float lejos)
@@ -905,7 +905,7 @@ public class TorteTro : BaseUnityPlugin
         }
         temporales.Add(new Temporal { Cosa = go, Fin = Time.unscaledTime + Mathf.Clamp(seg, 5f, 120f), DeRed = true });
         Etiqueta(go, quien, 1.2f, Mathf.Clamp(seg, 5f, 120f));
-        return "abejas " + seg + " s";
+        return "abejas " + Mathf.Clamp(seg, 5f, 120f) + " s";
     }
 
     string Tornado(Character c, float seg, string quien)

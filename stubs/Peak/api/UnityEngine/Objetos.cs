@@ -168,9 +168,10 @@ namespace UnityEngine
         {
             if (destruido) return;
             base.Destruir();
-            foreach (Transform h in transform.hijos.ToArray()) h.gameObject.Destruir();
+            Transform t = transform;
+            foreach (Transform h in t.hijos.ToArray()) h.gameObject.Destruir();
             foreach (Component c in componentes.ToArray()) c.Destruir();
-            transform.padre?.hijos.Remove(transform);
+            t.padre?.hijos.Remove(t);
             Escena.Remove(this);
         }
     }
