@@ -21,7 +21,7 @@ namespace RDR2
             get
             {
                 double h = Heading * System.Math.PI / 180;
-                return new Vector3((float)-System.Math.Sin(h), (float)System.Math.Cos(h), 0f);
+                return new Vector3(0f - (float)System.Math.Sin(h), (float)System.Math.Cos(h), 0f);
             }
         }
 
