@@ -33,6 +33,9 @@ namespace ScriptHookVDotNet2.Runner
             Flush();
         }
 
+        /// <summary>The running scripts.</summary>
+        public IReadOnlyList<Script> Scripts { get { return scripts; } }
+
         public static IEnumerable<Type> ScriptTypes(Assembly assembly)
         {
             return assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(Script)) && !t.IsAbstract);
