@@ -1,6 +1,8 @@
-// Stand-in for ScriptHookVDotNet v3 (GTA V script host API): the player, entities, weapons and the world that holds them.
+// Stand-in for ScriptHookVDotNet v3 (GTA V script host API): the player, entities, weapons, blips and the world that holds them.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
 using GTA.Math;
 using GTA.Native;
 using GTA.UI;
@@ -51,16 +53,58 @@ namespace GTA
         public void Remove(WeaponHash weaponHash) { owned.Remove(weaponHash); }
     }
 
-    /// <summary>An entity exists in the world from its creation until it is deleted; its handle is never reused.</summary>
+    /// <summary>
+    /// An entity exists in the world from its creation until it is deleted; its handle is never reused. It stays where it is
+    /// put (the plain world has no physics): scripts move it through natives, the stand-in's user through its setters.
+    /// </summary>
     public abstract class Entity
     {
         static int lastHandle;
         Entity attachedTo;
+        Vector3 position;
+        Quaternion rotation;
+        Vector3 velocity;
 
-        internal Entity(Vector3 position) { Handle = ++lastHandle; Position = position; World.entities.Add(this); }
+        internal Entity(Model model, Vector3 position, float heading, int health)
+        {
+            Handle = ++lastHandle;
+            Model = model;
+            this.position = position;
+            rotation = Quaternion.FromRotation(0, 0, heading);
+            Health = health;
+            World.entities.Add(this);
+        }
 
         public int Handle { get; }
-        public virtual Vector3 Position { get; set; }
+        public Model Model { get; }
+        public virtual Vector3 Position { get { return position; } set { position = value; } }
+        /// <summary>The orientation; GetOffsetPosition and the direction vectors turn with it.</summary>
+        public virtual Quaternion Quaternion { get { return rotation; } set { rotation = value; } }
+        /// <summary>Metres per second; set by natives or by the stand-in's user (the plain world does not move the entity).</summary>
+        public virtual Vector3 Velocity { get { return velocity; } set { velocity = value; } }
+        public float Speed { get { return Velocity.Length(); } }
+        public int Health { get; set; }
+        public bool IsDead { get { return Health <= 0; } }
+        /// <summary>Settable by the stand-in's user: the plain world has no water.</summary>
+        public bool IsInWater { get; set; }
+        public bool IsPersistent { get; set; }
+
+        /// <summary>Degrees from north (+Y), growing counter-clockwise, of the horizontal forward direction.</summary>
+        public float Heading
+        {
+            get
+            {
+                Vector3 f = ForwardVector;
+                float h = (float)(System.Math.Atan2(-f.X, f.Y) * 180 / System.Math.PI);
+                return h < 0 ? h + 360 : h;
+            }
+            set { Quaternion = Quaternion.Times(Quaternion.About(new Vector3(0, 0, 1), value - Heading), Quaternion); }
+        }
+
+        public Vector3 ForwardVector { get { return Quaternion.Rotate(new Vector3(0, 1, 0)); } }
+        public Vector3 UpVector { get { return Quaternion.Rotate(new Vector3(0, 0, 1)); } }
+        /// <summary>The world position of a point given in the entity's own axes (X right, Y forward, Z up).</summary>
+        public Vector3 GetOffsetPosition(Vector3 offset) { return Position + Quaternion.Rotate(offset); }
 
         public bool Exists() { return World.entities.Contains(this); }
         public void Delete() { World.entities.Remove(this); }
@@ -74,15 +118,88 @@ namespace GTA
         public static implicit operator InputArgument(Entity value) { return new InputArgument(value?.Handle ?? 0); }
     }
 
+    public enum VehicleSeat { Driver }
+
+    /// <summary>A ped in a vehicle is where the vehicle is, and turns and moves with it.</summary>
     public sealed class Ped : Entity
     {
-        internal Ped(Vector3 position) : base(position) { }
+        Vehicle vehicle;
+
+        internal Ped(Model model, Vector3 position, float heading) : base(model, position, heading, 200) { }
         public WeaponCollection Weapons { get; } = new WeaponCollection();
+        /// <summary>Settable by the stand-in's user: the plain world has no water.</summary>
+        public bool IsSwimming { get; set; }
+
+        public Vehicle CurrentVehicle
+        {
+            get
+            {
+                if (vehicle != null && !vehicle.Exists()) Leave();
+                return vehicle;
+            }
+        }
+
+        public override Vector3 Position
+        {
+            get { return CurrentVehicle?.Position ?? base.Position; }
+            // Put somewhere else, the ped is out of its vehicle.
+            set { Leave(); base.Position = value; }
+        }
+        public override Quaternion Quaternion { get { return CurrentVehicle?.Quaternion ?? base.Quaternion; } set { base.Quaternion = value; } }
+        public override Vector3 Velocity { get { return CurrentVehicle?.Velocity ?? base.Velocity; } set { base.Velocity = value; } }
+
+        public bool IsInVehicle() { return CurrentVehicle != null; }
+
+        public void SetIntoVehicle(Vehicle vehicle, VehicleSeat seat)
+        {
+            Leave();
+            if (vehicle.driver != null) vehicle.driver.Leave();
+            this.vehicle = vehicle;
+            vehicle.driver = this;
+        }
+
+        /// <summary>Gets out at once, beside the vehicle on its left.</summary>
+        internal void Leave()
+        {
+            if (vehicle == null) return;
+            base.Position = vehicle.GetOffsetPosition(new Vector3(-2, 0, 0));
+            base.Quaternion = vehicle.Quaternion;
+            if (vehicle.driver == this) vehicle.driver = null;
+            vehicle = null;
+        }
+    }
+
+    public sealed class VehicleModCollection
+    {
+        public string LicensePlate { get; set; } = "";
+    }
+
+    public sealed class Vehicle : Entity
+    {
+        internal Ped driver;
+
+        internal Vehicle(Model model, Vector3 position, float heading) : base(model, position, heading, 1000) { }
+
+        public VehicleModCollection Mods { get; } = new VehicleModCollection();
+        /// <summary>The game's text label of the model's name (Game.GetLocalizedString gives the text).</summary>
+        public string DisplayName { get { return Model.ToString().ToUpperInvariant(); } }
+        public Ped Driver { get { return driver != null && driver.CurrentVehicle == this ? driver : null; } }
+
+        /// <summary>Upright on its wheels on the ground under it, heading kept.</summary>
+        public void PlaceOnGround()
+        {
+            Quaternion = Quaternion.FromRotation(0, 0, Heading);
+            Vector3 p = Position;
+            Position = new Vector3(p.X, p.Y, World.GroundUnder(p, this) + Model.Size.Z / 2);
+        }
+
+        public void Repair() { Health = 1000; }
+        public void Explode() { Health = 0; }
     }
 
     public sealed class Prop : Entity
     {
-        internal Prop(Vector3 position) : base(position) { }
+        internal Prop(Model model, Vector3 position, float heading) : base(model, position, heading, 1000) { }
         /// <summary>For a projectile: the weapon that fired or threw it, and its owner.</summary>
         internal WeaponHash ProjectileOf;
         internal Ped Owner;
@@ -92,19 +209,60 @@ namespace GTA
     {
         internal Player(Ped character) { Character = character; }
         public Ped Character { get; }
+        /// <summary>The player's number in the natives that take a player (0: the one player).</summary>
+        public int Handle { get { return 0; } }
     }
 
     public static class Game
     {
+        internal static readonly Stopwatch clock = new Stopwatch();
         public static Player Player { get { return World.player; } }
+        /// <summary>Milliseconds of game time: real time since the world was made (World.Reset).</summary>
+        public static int GameTime { get { return (int)clock.ElapsedMilliseconds; } }
+        /// <summary>The text of a label: a vehicle's DisplayName gives its model name as a title; "NULL" for no label.</summary>
+        public static string GetLocalizedString(string entry)
+        {
+            return string.IsNullOrEmpty(entry) ? "NULL" : entry.Substring(0, 1).ToUpperInvariant() + entry.Substring(1).ToLowerInvariant();
+        }
     }
 
-    /// <summary>The one place that holds the entities, the explosions and the shots; natives answer from it (WorldNatives.cs).</summary>
+    public enum BlipSprite { Race, RaceFinish }
+    public enum BlipColor { Yellow3 }
+
+    public sealed class Blip
+    {
+        internal Blip(Vector3 position) { Position = position; }
+        public Vector3 Position { get; }
+        public BlipSprite Sprite { get; set; }
+        public BlipColor Color { get; set; }
+        public float Scale { get; set; }
+        public string Name { get; set; }
+        public bool ShowRoute { get; set; }
+        public bool Exists() { return World.Blips.Contains(this); }
+        public void Delete() { World.Blips.Remove(this); }
+    }
+
+    public enum IntersectFlags { Everything }
+
+    public struct RaycastResult
+    {
+        public bool DidHit { get; internal set; }
+        /// <summary>The entity hit, null for the ground.</summary>
+        public Entity HitEntity { get; internal set; }
+        public Vector3 HitPosition { get; internal set; }
+    }
+
+    /// <summary>
+    /// The one place that holds the entities, blips, explosions and shots; natives answer from it (WorldNatives.cs).
+    /// The ground is flat at Z 0, with the props standing on it as solid boxes of their model's size.
+    /// </summary>
     public static partial class World
     {
         /// <summary>How long an explosion stays in the world, in milliseconds.</summary>
         const int ExplosionTime = 500;
         internal static readonly List<Entity> entities = new List<Entity>();
+        /// <summary>The blips on the map, until deleted (stand-in only: readable by tests).</summary>
+        public static readonly List<Blip> Blips = new List<Blip>();
         static readonly List<Explosion> explosions = new List<Explosion>();
         internal static Player player;
 
@@ -131,14 +289,17 @@ namespace GTA
 
         static World() { Reset(); }
 
-        /// <summary>An empty world with the player ped at the origin (stand-in only).</summary>
+        /// <summary>An empty free-roam world with the player ped at the origin, game time at 0 (stand-in only).</summary>
         public static void Reset()
         {
             entities.Clear();
+            Blips.Clear();
             explosions.Clear();
             Shots.Clear();
             Shown.Lines.Clear();
-            player = new Player(new Ped(new Vector3()));
+            ResetNatives();
+            Game.clock.Restart();
+            player = new Player(new Ped(new Model("player_zero"), new Vector3(), 0));
         }
 
         internal static Entity Find(int handle) { return entities.Find(e => e.Handle == handle); }
@@ -146,7 +307,7 @@ namespace GTA
         /// <summary>A projectile of the weapon at the position, in flight (stand-in only: the player's throw or shot).</summary>
         public static Prop CreateProjectile(Ped owner, WeaponHash weapon, Vector3 position)
         {
-            return new Prop(position) { ProjectileOf = weapon, Owner = owner };
+            return new Prop(default(Model), position, 0) { ProjectileOf = weapon, Owner = owner };
         }
 
         /// <summary>The projectile explodes where it is and is gone (stand-in only); returns the explosion type.</summary>
@@ -161,6 +322,79 @@ namespace GTA
         public static Entity[] GetNearbyEntities(Vector3 position, float radius)
         {
             return entities.FindAll(e => e.Position.DistanceTo(position) <= radius).ToArray();
+        }
+
+        public static Ped[] GetNearbyPeds(Vector3 position, float radius)
+        {
+            return GetNearbyEntities(position, radius).OfType<Ped>().ToArray();
+        }
+
+        /// <summary>Null unless the model is a vehicle.</summary>
+        public static Vehicle CreateVehicle(Model model, Vector3 position, float heading)
+        {
+            return model.IsVehicle ? new Vehicle(model, position, heading) : null;
+        }
+
+        /// <summary>Null unless the model is a ped.</summary>
+        public static Ped CreatePed(Model model, Vector3 position, float heading)
+        {
+            return model.IsPed ? new Ped(model, position, heading) : null;
+        }
+
+        /// <summary>Null unless the model is a prop; placed on the ground, it stands on the surface under it.</summary>
+        public static Prop CreateProp(Model model, Vector3 position, bool dynamic, bool placeOnGround)
+        {
+            if (!model.IsProp) return null;
+            if (placeOnGround) position.Z = GroundUnder(position, null) + model.Size.Z / 2;
+            return new Prop(model, position, 0);
+        }
+
+        public static Blip CreateBlip(Vector3 position)
+        {
+            Blip blip = new Blip(position);
+            Blips.Add(blip);
+            return blip;
+        }
+
+        /// <summary>The height of the surface under the point: a prop's top, or 0 for the ground.</summary>
+        public static float GetGroundHeight(Vector3 position) { return GroundUnder(position, null); }
+
+        internal static float GroundUnder(Vector3 position, Entity except)
+        {
+            RaycastResult r = Cast(position, new Vector3(position.X, position.Y, 0), e => e is Prop && e != except);
+            return r.DidHit ? r.HitPosition.Z : 0;
+        }
+
+        /// <summary>The first entity box or ground the segment meets.</summary>
+        public static RaycastResult Raycast(Vector3 source, Vector3 target, IntersectFlags options)
+        {
+            return Cast(source, target, e => true);
+        }
+
+        static RaycastResult Cast(Vector3 source, Vector3 target, Func<Entity, bool> which)
+        {
+            // Fraction of the segment where it meets the ground, if it goes down through Z 0.
+            float best = source.Z >= 0 && target.Z <= 0 && source.Z > target.Z ? source.Z / (source.Z - target.Z) : float.MaxValue;
+            Entity hit = null;
+            foreach (Entity e in entities)
+            {
+                if (!e.Model.IsInCdImage || !which(e)) continue;
+                // In the entity's own axes the box is an axis-aligned slab test.
+                Quaternion back = e.Quaternion.Inverse();
+                Vector3 from = back.Rotate(source - e.Position), d = back.Rotate(target - source), half = e.Model.Size * 0.5f;
+                float enter = 0, leave = 1;
+                float[] o = { from.X, from.Y, from.Z }, v = { d.X, d.Y, d.Z }, h = { half.X, half.Y, half.Z };
+                for (int i = 0; i < 3 && enter <= leave; i++)
+                {
+                    if (System.Math.Abs(v[i]) < 1e-6f) { if (System.Math.Abs(o[i]) > h[i]) enter = 2; continue; }
+                    float t1 = (-h[i] - o[i]) / v[i], t2 = (h[i] - o[i]) / v[i];
+                    enter = System.Math.Max(enter, System.Math.Min(t1, t2));
+                    leave = System.Math.Min(leave, System.Math.Max(t1, t2));
+                }
+                if (enter <= leave && enter < best) { best = enter; hit = e; }
+            }
+            if (best > 1) return new RaycastResult();
+            return new RaycastResult { DidHit = true, HitEntity = hit, HitPosition = source + (target - source) * best };
         }
 
         public static void ShootBullet(Vector3 sourcePosition, Vector3 targetPosition, Ped owner, WeaponAsset weaponAsset, int damage, float speed = -1f)
