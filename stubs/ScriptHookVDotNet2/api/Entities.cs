@@ -1,6 +1,5 @@
 // Stand-in for ScriptHookVDotNet v2 (GTA V script host API): entities, peds, vehicles, tasks, weapons, blips and models
 // of the plain stand-in world. Nothing moves on its own: tasks act at once or are only remembered.
-using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
@@ -55,7 +54,7 @@ namespace GTA
 
         public bool Exists() { return exists; }
 
-        public Blip AddBlip() { return blip = new Blip(this, 0f); }
+        public Blip AddBlip() { return blip = new Blip(); }
 
         public void Delete()
         {
@@ -135,9 +134,6 @@ namespace GTA
 
     public sealed class Vehicle : Entity
     {
-        readonly HashSet<VehicleToggleMod> toggled = new HashSet<VehicleToggleMod>();
-        readonly HashSet<VehicleNeonLight> neons = new HashSet<VehicleNeonLight>();
-
         public Vehicle(Vector3 position) : base(position, 1000) { }
 
         public float Speed { get; set; }
@@ -160,16 +156,16 @@ namespace GTA
         public bool IsAxlesStrong { get; set; }
 
         public bool IsSeatFree(VehicleSeat seat) { return Occupants.All(p => p.SeatIndex != seat); }
+        // A plain vehicle has no body parts to fit, and nothing shows its extras and lights.
         public void InstallModKit() { }
-        public int GetModCount(VehicleMod mod) { return 0; }   // a plain vehicle has no body parts to fit
+        public int GetModCount(VehicleMod mod) { return 0; }
         public void SetMod(VehicleMod mod, int index, bool variations) { }
-        public void ToggleMod(VehicleToggleMod mod, bool on) { if (on) toggled.Add(mod); else toggled.Remove(mod); }
-        public void SetNeonLightsOn(VehicleNeonLight light, bool on) { if (on) neons.Add(light); else neons.Remove(light); }
+        public void ToggleMod(VehicleToggleMod mod, bool on) { }
+        public void SetNeonLightsOn(VehicleNeonLight light, bool on) { }
     }
 
     public sealed class Weapon
     {
-        public WeaponHash Hash { get; internal set; }
         public int Ammo { get; set; }
         public bool InfiniteAmmo { get; set; }
     }
@@ -180,7 +176,7 @@ namespace GTA
 
         public Weapon Give(WeaponHash weaponHash, int ammoCount, bool equipNow, bool isAmmoLoaded)
         {
-            if (!owned.TryGetValue(weaponHash, out Weapon w)) owned[weaponHash] = w = new Weapon { Hash = weaponHash };
+            if (!owned.TryGetValue(weaponHash, out Weapon w)) owned[weaponHash] = w = new Weapon();
             w.Ammo += ammoCount;
             return w;
         }
@@ -192,16 +188,8 @@ namespace GTA
     {
         bool exists = true;
 
-        internal Blip(object owner, float radius)
-        {
-            Owner = owner;
-            Radius = radius;
-            World.Blips.Add(this);
-        }
+        internal Blip() { World.Blips.Add(this); }
 
-        /// <summary>The entity the blip follows, or its fixed Vector3 position.</summary>
-        public object Owner { get; }
-        public float Radius { get; }
         public BlipColor Color { get; set; }
         public BlipSprite Sprite { get; set; }
         public float Scale { get; set; }

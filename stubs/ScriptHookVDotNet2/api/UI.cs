@@ -20,19 +20,10 @@ namespace GTA
 
     public class UIText
     {
-        public UIText(string caption, Point position, float scale, Color color) : this(caption, position, scale, color, Font.ChaletLondon, false) { }
-
-        public UIText(string caption, Point position, float scale, Color color, Font font, bool centered)
-        {
-            Caption = caption; Position = position; Scale = scale; Color = color; Font = font; Centered = centered;
-        }
+        public UIText(string caption, Point position, float scale, Color color) { Caption = caption; }
+        public UIText(string caption, Point position, float scale, Color color, Font font, bool centered) { Caption = caption; }
 
         public string Caption { get; set; }
-        public Point Position { get; set; }
-        public float Scale { get; set; }
-        public Color Color { get; set; }
-        public Font Font { get; set; }
-        public bool Centered { get; set; }
         public bool Enabled { get; set; }
         public bool Shadow { get; set; }
 
@@ -41,9 +32,8 @@ namespace GTA
 
     public class UIRectangle
     {
-        public UIRectangle(Point position, Size size, Color color) { Position = position; Size = size; Color = color; }
+        public UIRectangle(Point position, Size size, Color color) { Size = size; Color = color; }
 
-        public Point Position { get; set; }
         public Size Size { get; set; }
         public Color Color { get; set; }
         public bool Enabled { get; set; }

@@ -38,19 +38,18 @@ namespace GTA
     public static class Game
     {
         static readonly HashSet<Control> pressed = new HashSet<Control>();
-        /// <summary>Controls the script disabled during the current tick.</summary>
-        public static readonly HashSet<Control> Disabled = new HashSet<Control>();
 
         public static Player Player { get; internal set; }
 
         /// <summary>Host side: the controls held (and newly pressed) for the next tick.</summary>
         public static void Press(IEnumerable<Control> controls) { pressed.UnionWith(controls); }
         /// <summary>Host side: called after each tick; pressed controls are let go.</summary>
-        public static void EndFrame() { pressed.Clear(); Disabled.Clear(); }
+        public static void EndFrame() { pressed.Clear(); }
 
         public static bool IsControlPressed(int index, Control control) { return pressed.Contains(control); }
         public static bool IsControlJustPressed(int index, Control control) { return pressed.Contains(control); }
-        public static void DisableControlThisFrame(int index, Control control) { Disabled.Add(control); }
+        /// <summary>Only the player's own gameplay would feel it, and nobody plays the game here.</summary>
+        public static void DisableControlThisFrame(int index, Control control) { }
     }
 
     public static class World
@@ -92,7 +91,7 @@ namespace GTA
 
         public static Ped CreatePed(Model model, Vector3 position) { return model.Request(0) ? new Ped(position) : null; }
         public static Vehicle CreateVehicle(Model model, Vector3 position) { return model.Request(0) ? new Vehicle(position) : null; }
-        public static Blip CreateBlip(Vector3 position, float radius) { return new Blip(position, radius); }
+        public static Blip CreateBlip(Vector3 position, float radius) { return new Blip(); }
 
         public static Ped[] GetAllPeds() { return Entities.OfType<Ped>().ToArray(); }
         public static Ped[] GetNearbyPeds(Vector3 position, float radius) { return Entities.OfType<Ped>().Where(p => (p.Position - position).Length() <= radius).ToArray(); }
