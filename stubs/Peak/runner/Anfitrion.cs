@@ -49,9 +49,11 @@ public class Anfitrion
                     if (c is MonoBehaviour mb && mb.enabled && mb.despierto) UnityEngine.Object.Mensaje(mb, mensaje);
     }
 
-    // Al salir del juego se destruye la escena entera (OnDestroy).
+    // Al salir se destruye primero el plugin (OnDestroy) y luego el resto de la escena.
     public void Cerrar()
     {
+        UnityEngine.Object.Destroy(Plugin.gameObject);
+        UnityEngine.Object.DestruirPendientes();
         foreach (GameObject go in GameObject.Escena.ToArray()) UnityEngine.Object.Destroy(go);
         UnityEngine.Object.DestruirPendientes();
         Coroutine.Activas.Clear();
