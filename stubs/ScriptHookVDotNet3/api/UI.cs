@@ -1,6 +1,7 @@
 // Stand-in for ScriptHookVDotNet v3 (GTA V script host API): GTA.UI, and the record of what the scripts show.
 using System.Collections.Generic;
 using System.Drawing;
+using GTA.Math;
 
 namespace GTA.UI
 {
@@ -10,7 +11,28 @@ namespace GTA.UI
     }
 
     public enum Font { ChaletLondon, Pricedown }
-    public enum Alignment { Center }
+    public enum Alignment { Center, Left }
+
+    /// <summary>The screen is 1280 by 720; the gameplay camera is 5 m behind the player and 1.5 m up, looking where the player faces.</summary>
+    public static class Screen
+    {
+        /// <summary>The point's place on screen, or PointF.Empty when it is behind the camera or off the screen.</summary>
+        public static PointF WorldToScreen(Vector3 position)
+        {
+            Ped player = Game.Player.Character;
+            Vector3 forward = player.ForwardVector;
+            forward.Z = 0;
+            if (forward.Length() < 0.01f) forward = new Vector3(0, 1, 0);
+            forward.Normalize();
+            Vector3 d = position - (player.Position - forward * 5 + new Vector3(0, 0, 1.5f));
+            float depth = d.X * forward.X + d.Y * forward.Y;
+            if (depth < 0.1f) return PointF.Empty;
+            // A 50 degree wide view: 640 / tan(25 degrees) screen units per metre at one metre away.
+            float scale = 1372.5f / depth;
+            PointF at = new PointF(640 + (d.X * forward.Y - d.Y * forward.X) * scale, 360 - d.Z * scale);
+            return at.X < 0 || at.X > 1280 || at.Y < 0 || at.Y > 720 ? PointF.Empty : at;
+        }
+    }
 
     /// <summary>Text drawn on screen for one frame; what it shows is printed when it changes at its position.</summary>
     public class TextElement

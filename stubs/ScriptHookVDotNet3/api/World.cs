@@ -217,6 +217,7 @@ namespace GTA
     {
         internal static readonly Stopwatch clock = new Stopwatch();
         public static Player Player { get { return World.player; } }
+        public static string Version { get { return "ScriptHookVDotNet3 stand-in"; } }
         /// <summary>Milliseconds of game time: real time since the world was made (World.Reset).</summary>
         public static int GameTime { get { return (int)clock.ElapsedMilliseconds; } }
         /// <summary>The text of a label: a vehicle's DisplayName gives its model name as a title; "NULL" for no label.</summary>
