@@ -216,7 +216,7 @@ namespace GTA
     public static class Game
     {
         internal static readonly Stopwatch clock = new Stopwatch();
-        public static Player Player { get { return World.player; } }
+        public static Player Player { get { World.Respawn(); return World.player; } }
         public static string Version { get { return "ScriptHookVDotNet3 stand-in"; } }
         /// <summary>Milliseconds of game time: real time since the world was made (World.Reset).</summary>
         public static int GameTime { get { return (int)clock.ElapsedMilliseconds; } }
@@ -266,6 +266,9 @@ namespace GTA
         public static readonly List<Blip> Blips = new List<Blip>();
         static readonly List<Explosion> explosions = new List<Explosion>();
         internal static Player player;
+        static int diedAt = -1;
+        static Vector3? restartAt;
+        static float restartHeading;
 
         /// <summary>The explosion type each projectile weapon makes (GRENADE 0, GRENADELAUNCHER 1, STICKYBOMB 2, ROCKET 4, FIREWORK 38, PROXMINE 40, PIPEBOMB 43).</summary>
         internal static readonly Dictionary<WeaponHash, int> explosionOf = new Dictionary<WeaponHash, int>
@@ -299,11 +302,31 @@ namespace GTA
             Shots.Clear();
             Shown.Lines.Clear();
             ResetNatives();
+            diedAt = -1;
+            restartAt = null;
             Game.clock.Restart();
             player = new Player(new Ped(new Model("player_zero"), new Vector3(), 0));
         }
 
         internal static Entity Find(int handle) { return entities.Find(e => e.Handle == handle); }
+
+        /// <summary>
+        /// The game's part when the player dies: 5 s of game time after the death is first seen, the player is alive again,
+        /// on foot, at the restart point a script set (SET_RESTART_COORD_OVERRIDE) or else where it died.
+        /// </summary>
+        internal static void Respawn()
+        {
+            Ped me = player.Character;
+            if (!me.IsDead) diedAt = -1;
+            else if (diedAt < 0) diedAt = Game.GameTime;
+            else if (Game.GameTime - diedAt >= 5000)
+            {
+                diedAt = -1;
+                me.Health = 200;
+                me.Position = restartAt ?? me.Position;
+                if (restartAt != null) me.Heading = restartHeading;
+            }
+        }
 
         /// <summary>A projectile of the weapon at the position, in flight (stand-in only: the player's throw or shot).</summary>
         public static Prop CreateProjectile(Ped owner, WeaponHash weapon, Vector3 position)
@@ -314,10 +337,16 @@ namespace GTA
         /// <summary>The projectile explodes where it is and is gone (stand-in only); returns the explosion type.</summary>
         public static int Explode(Prop projectile)
         {
-            explosions.RemoveAll(e => Environment.TickCount - e.Time >= ExplosionTime);
-            explosions.Add(new Explosion { Type = explosionOf[projectile.ProjectileOf], Position = projectile.Position, Time = Environment.TickCount });
+            AddExplosion(explosionOf[projectile.ProjectileOf], projectile.Position);
             projectile.Delete();
-            return explosions[explosions.Count - 1].Type;
+            return explosionOf[projectile.ProjectileOf];
+        }
+
+        static object AddExplosion(int type, Vector3 position)
+        {
+            explosions.RemoveAll(e => Environment.TickCount - e.Time >= ExplosionTime);
+            explosions.Add(new Explosion { Type = type, Position = position, Time = Environment.TickCount });
+            return null;
         }
 
         public static Entity[] GetNearbyEntities(Vector3 position, float radius)
@@ -387,7 +416,7 @@ namespace GTA
                 float[] o = { from.X, from.Y, from.Z }, v = { d.X, d.Y, d.Z }, h = { half.X, half.Y, half.Z };
                 for (int i = 0; i < 3 && enter <= leave; i++)
                 {
-                    if (System.Math.Abs(v[i]) < 1e-6f) { if (System.Math.Abs(o[i]) > h[i]) enter = 2; continue; }
+                    if (System.Math.Abs(v[i]) < 1e-6f) { if (System.Math.Abs(o[i]) > h[i] + 1e-3f) enter = 2; continue; }
                     float t1 = (-h[i] - o[i]) / v[i], t2 = (h[i] - o[i]) / v[i];
                     enter = System.Math.Max(enter, System.Math.Min(t1, t2));
                     leave = System.Math.Min(leave, System.Math.Max(t1, t2));

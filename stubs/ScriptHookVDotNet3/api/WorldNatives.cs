@@ -71,7 +71,10 @@ namespace GTA
             [Hash.IS_EXPLOSION_IN_SPHERE] = a => explosions.Exists(e => e.Type == Convert.ToInt32(a[0])
                 && Environment.TickCount - e.Time < ExplosionTime && e.Position.DistanceTo(At(a, 1)) <= F(a[4])),
             // (x, y, z, explosion type, ...)
-            [Hash.ADD_EXPLOSION] = a => { explosions.Add(new Explosion { Type = I(a[3]), Position = At(a, 0), Time = Environment.TickCount }); return null; },
+            [Hash.ADD_EXPLOSION] = a => AddExplosion(I(a[3]), At(a, 0)),
+            // (x, y, z, heading): where the player comes back after dying, until cleared
+            [Hash.SET_RESTART_COORD_OVERRIDE] = a => { restartAt = At(a, 0); restartHeading = F(a[3]); return null; },
+            [Hash.CLEAR_RESTART_COORD_OVERRIDE] = a => { restartAt = null; return null; },
 
             [Hash.GET_MISSION_FLAG] = a => MissionActive,
             [Hash.GET_IS_LOADING_SCREEN_ACTIVE] = a => LoadingScreen,
