@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 using GTA;
 using GTA.Math;
 using GTA.Native;
+using GTA.UI;
 
 namespace TalteTor
 {
@@ -200,6 +203,539 @@ namespace TalteTor
             if (released || Keep) return;
             released = true;
             try { if (Model.IsInCdImage && Model.IsValid) Model.MarkAsNoLongerNeeded(); } catch {}
+        }
+    }
+
+    /// <summary>
+    /// El script del mod: abre el servidor local con los ajustes de scripts/TalteTor.ini, convierte cada comando en
+    /// un trabajo (Job) y, en el hilo del juego, hace tick de los trabajos, de lo que creo y de los minijuegos.
+    /// </summary>
+    public sealed class FoxyMod : Script
+    {
+        public static readonly Random Rnd = new Random();
+        const string Version = "1.0";
+        static readonly string IniPath = Path.Combine("scripts", "TalteTor.ini");
+        static readonly string LogPath = Path.Combine("scripts", "TalteTor.log");
+        /// <summary>Comandos que se arrancan por tick, y trabajos a la vez como mucho.</summary>
+        const int MaxStartPerTick = 4, MaxJobs = 40;
+        /// <summary>Lo que un trabajo puede pasarse de su duracion antes de darlo por colgado.</summary>
+        const int JobMaxMs = 60000;
+        const int FeedMs = 6000, MaxFeed = 5;
+        const int MaxVehicles = 30, MaxPeds = 40, MaxProps = 150, MaxExplosionsPerSecond = 8;
+
+        public readonly KothGame Koth = new KothGame();
+        public readonly ChiliadGame Chiliad = new ChiliadGame();
+        public readonly MegaRampGame MegaRamp = new MegaRampGame();
+        public readonly SpeedBombGame SpeedBomb = new SpeedBombGame();
+        /// <summary>El modo dios del propio mod (tecla del ini): el jugador sigue invencible y los juegos no lo matan.</summary>
+        public bool GodMode { get; private set; }
+        /// <summary>Seguridad/fantasma (tecla del ini): no empieza ningun efecto; ping, status y cleanup siguen.</summary>
+        public bool EffectsBlocked { get; private set; }
+        public string PlayerState { get; private set; }
+
+        readonly FoxyServer server;
+        readonly FoxyGate gate = new FoxyGate();
+        readonly List<Job> jobs = new List<Job>();
+        readonly List<Tracked> tracked = new List<Tracked>();
+        readonly List<FeedItem> feed = new List<FeedItem>();
+        readonly Keys godKey, blockKey;
+        readonly TextElement feedText = new TextElement("", PointF.Empty, 0.4f, Color.White, GTA.UI.Font.ChaletLondon, Alignment.Left, true, true);
+        readonly TextElement signTitle = new TextElement("", new PointF(640f, 200f), 1.4f, Color.FromArgb(255, 0xFF, 170, 30), GTA.UI.Font.Pricedown, Alignment.Center, true, true);
+        readonly TextElement signText = new TextElement("", new PointF(640f, 270f), 0.6f, Color.White, GTA.UI.Font.ChaletLondon, Alignment.Center, true, true);
+        readonly TextElement tagText = new TextElement("", PointF.Empty, 0.35f, Color.White, GTA.UI.Font.ChaletLondon, Alignment.Center, true, true);
+        int signUntil, statusAt, explosionsAt, explosions;
+
+        public FoxyMod()
+        {
+            PlayerState = "loading";
+            ScriptSettings ini = ScriptSettings.Load(IniPath);
+            int port = ini.GetValue("Servidor", "Puerto", 47123);
+            godKey = ini.GetValue("Teclas", "ModoDios", Keys.F9);
+            blockKey = ini.GetValue("Teclas", "BloquearEfectos", Keys.F10);
+            server = new FoxyServer(port, ini.GetValue("Servidor", "Token", ""), Version, FoxyPolicy.Commands);
+            server.GameVersion = Game.Version.ToString();
+            try { server.Start(); FeedLine("TalteTor", "Escuchando en 127.0.0.1:" + port); }
+            catch (Exception ex) { LogError("servidor", ex); FeedLine("TalteTor", "No se pudo abrir el puerto " + port); }
+            FeedLine("TalteTor", godKey + ": modo dios, " + blockKey + ": bloquear efectos");
+            Tick += OnTick;
+            KeyDown += OnKeyDown;
+            Aborted += OnAborted;
+        }
+
+        void OnTick(object sender, EventArgs e)
+        {
+            int now = Environment.TickCount;
+            PlayerState = ReadPlayerState();
+            // Con los efectos bloqueados la puerta solo deja pasar ping, status y cleanup; lo demas espera o falla
+            // como ella diga (con el estado "blocked").
+            gate.Pump(server.Inbox, EffectsBlocked ? "blocked" : PlayerState, MaxStartPerTick,
+                () => jobs.Count < MaxJobs, StartRequest, Fail);
+            StepJobs(now);
+            if (now - statusAt >= FoxyServer.StatusEveryMs)
+            {
+                statusAt = now;
+                Dictionary<string, object> st = StatusData();
+                st["type"] = "status";
+                server.Send(st);
+            }
+            foreach (Tracked t in tracked.ToArray())
+                if (!t.Ent.Exists() || (t.ExpiresAt != 0 && now - t.ExpiresAt >= 0)) Untrack(t.Ent, true);
+            // Los relojes de los juegos son de tiempo real.
+            Koth.Tick(this, now);
+            Chiliad.Tick(this, now);
+            RoundGame round = ActiveRound;
+            if (round != null) round.Tick(this, now);
+            MegaRamp.SlowWatch();
+            Draw(now);
+        }
+
+        string ReadPlayerState()
+        {
+            Ped me = Player();
+            int pl = Game.Player.Handle;
+            if (me == null || me.IsDead) return "dead";
+            if (Function.Call<bool>(Hash.IS_PLAYER_BEING_ARRESTED, pl, true)) return "arrested";
+            if (Function.Call<bool>(Hash.GET_IS_LOADING_SCREEN_ACTIVE) || !Function.Call<bool>(Hash.IS_SCREEN_FADED_IN)) return "loading";
+            if (Function.Call<bool>(Hash.IS_PAUSE_MENU_ACTIVE)) return "paused";
+            if (Function.Call<bool>(Hash.IS_CUTSCENE_PLAYING)) return "cutscene";
+            if (Function.Call<bool>(Hash.IS_PLAYER_SWITCH_IN_PROGRESS)) return "switching";
+            if (!Function.Call<bool>(Hash.IS_PLAYER_CONTROL_ON, pl)) return "no_control";
+            return "ok";
+        }
+
+        void StartRequest(Request r)
+        {
+            Job job = null;
+            try { job = NewJob(r, Player()); }
+            catch (Exception ex) { LogError(r.Cmd, ex); Fail(r, "error", ex.Message); }
+            if (job == null) return;
+            job.Req = r;
+            job.Deadline = Environment.TickCount + job.RemainingMs + JobMaxMs;
+            jobs.Add(job);
+        }
+
+        /// <summary>
+        /// El reparto de los comandos: cada uno da el trabajo que lo lleva a cabo, o contesta aqui mismo (Answer,
+        /// Refuse) y da null. Un comando nuevo es un case mas.
+        /// </summary>
+        Job NewJob(Request r, Ped me)
+        {
+            Dictionary<string, object> p = r.Params;
+            switch (r.Cmd)
+            {
+                case "ping": return Answer(r, new Dictionary<string, object> { { "pong", true } });
+                case "status": return Answer(r, StatusData());
+                case "cleanup":
+                {
+                    int cancelled = CancelJobs(j => true, r.Cmd), deleted = 0;
+                    foreach (Tracked t in tracked.ToArray()) { if (t.Ent.Exists()) deleted++; Untrack(t.Ent, true); }
+                    return Answer(r, new Dictionary<string, object> { { "cancelled", cancelled }, { "deleted", deleted } });
+                }
+                case "announce":
+                {
+                    string text = FoxyText.Clean(FoxyJson.Str(p, "text", ""), 120);
+                    if (text.Length == 0) return Refuse(r, "bad_params", "Falta el texto del anuncio");
+                    string who = r.User.Length > 0 ? r.User : "Anuncio";
+                    ShowSign(who, text, 5000);
+                    FeedLine(who, text);
+                    return Answer(r, new Dictionary<string, object> { { "text", text } });
+                }
+
+                case "koth_start": return new KothStartJob();
+                case "koth_obstacles": return new KothObstaclesJob(false);
+                case "koth_stop": case "koth_reset": case "koth_tp_top":
+                    if (r.Cmd == "koth_stop") CancelJobs(j => j is KothStartJob, r.Cmd);
+                    if (!Koth.Active) return Refuse(r, "koth_off", "El Rey de la colina no esta activo");
+                    if (r.Cmd == "koth_stop") { EndJail(r.Cmd); Koth.Stop(me); }
+                    else if (r.Cmd == "koth_reset") Koth.ResetScores();
+                    else { BeforeMinigameMove(r.Cmd); Koth.TeleportTop(me); }
+                    return Answer(r, Koth.StateData());
+
+                case "chiliad_start":
+                    EndGames(r.Cmd, me, Chiliad);
+                    BeforeMinigameMove(r.Cmd);
+                    Chiliad.Start(me, p);
+                    return Answer(r, Chiliad.StateData());
+                case "chiliad_stop": case "chiliad_reset": case "chiliad_tp_start": case "chiliad_tp_finish":
+                    if (!Chiliad.Active) return Refuse(r, "not_active", "El reto del Chiliad no esta activo");
+                    if (r.Cmd == "chiliad_stop") { EndJail(r.Cmd); Chiliad.Stop(me); }
+                    else if (r.Cmd == "chiliad_reset") Chiliad.ResetScores();
+                    else if (r.Cmd == "chiliad_tp_start") { BeforeMinigameMove(r.Cmd); Chiliad.TeleportStart(me); }
+                    else { BeforeMinigameMove(r.Cmd); Chiliad.TeleportSummit(me); }
+                    return Answer(r, Chiliad.StateData());
+
+                case "megaramp_start": return new MegaRampStartJob();
+                case "megaramp_obstacles": return new KothObstaclesJob(true);
+                case "megaramp_stop": case "megaramp_boost": case "megaramp_car": case "megaramp_turbo":
+                    if (r.Cmd == "megaramp_stop") CancelRoundBuilds(r.Cmd, null);
+                    if (!MegaRamp.Active) return Refuse(r, "not_active", "La Mega rampa no esta activa");
+                    if (r.Cmd == "megaramp_stop") MegaRamp.Stop(this, me);
+                    else if (r.Cmd == "megaramp_boost") { MegaRamp.AddBoost(FoxyJson.Int(p, "kmh", 20, -120, 340)); MegaRamp.NoteBooster(r.User); }
+                    else if (r.Cmd == "megaramp_car")
+                    {
+                        if (MegaRamp.QueueCar(this, p, r.User) == null) return Refuse(r, "bad_model", "Ese vehiculo no existe");
+                    }
+                    else if (!MegaRamp.Turbo(this, me, FoxyJson.Int(p, "kmh", 100, 10, 300), r.User))
+                        return Refuse(r, "no_vehicle", "El jugador no va en el coche de la Mega rampa");
+                    return Answer(r, MegaRamp.StateData());
+
+                case "speedbomb_start":
+                    EndGames(r.Cmd, me, SpeedBomb);
+                    BeforeMinigameMove(r.Cmd);
+                    SpeedBomb.Start(this, me, p);
+                    return Answer(r, SpeedBomb.StateData());
+                case "speedbomb_stop": case "speedbomb_limit":
+                    if (!SpeedBomb.Active) return Refuse(r, "not_active", "La Bomba de velocidad no esta activa");
+                    if (r.Cmd == "speedbomb_stop") SpeedBomb.Stop(this, me);
+                    else SpeedBomb.ChangeLimit(FoxyJson.Int(p, "kmh", 10, -100, 100), FoxyJson.Int(p, "durationSec", 30, 1, 600));
+                    return Answer(r, SpeedBomb.StateData());
+
+                // Interno (RunInternal): no esta en la lista del servidor.
+                case "round_car":
+                    if (ActiveRound == null) return Refuse(r, "not_active", "No hay ninguna ronda activa");
+                    return new RoundCarJob(ActiveRound);
+
+                case "survive_start": case "survive_stop": case "fivestars_start": case "fivestars_stop":
+                case "parkour_start": case "parkour_stop": case "parkour_back": case "parkour_skip":
+                case "zombies_start": case "zombies_stop": case "gangwar_start": case "gangwar_stop": case "minigame_time":
+                    return Refuse(r, "unsupported", "Este minijuego no viene en esta version del mod: " + r.Cmd);
+                default:
+                    return Refuse(r, "unsupported", "Comando aun no disponible en esta version del mod: " + r.Cmd);
+            }
+        }
+
+        void StepJobs(int now)
+        {
+            foreach (Job job in jobs.ToArray())
+            {
+                // Otro trabajo pudo cancelarlo en este mismo tick.
+                if (!jobs.Contains(job)) continue;
+                bool done = true;
+                try
+                {
+                    if (now - job.Deadline <= 0) done = job.Step(this);
+                    else
+                    {
+                        if (!job.Replied) Fail(job.Req, "timeout", "El comando tardo demasiado");
+                        job.Cancel(this);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    LogError(job.Req.Cmd, ex);
+                    if (!job.Replied) Fail(job.Req, "error", ex.Message);
+                    try { job.Cancel(this); } catch { }
+                }
+                if (done) jobs.Remove(job);
+            }
+        }
+
+        /// <summary>Cancela los trabajos elegidos: el que no contesto falla con cancelled, el efecto en curso termina.</summary>
+        int CancelJobs(Predicate<Job> which, string reason)
+        {
+            int n = 0;
+            foreach (Job j in jobs.ToArray())
+            {
+                if (!which(j)) continue;
+                jobs.Remove(j);
+                n++;
+                TimedEffect t = j as TimedEffect;
+                if (t != null && j.Replied) { t.Stop(this, "cancelled"); continue; }
+                if (!j.Replied) Fail(j.Req, "cancelled", "Cancelado por " + reason);
+                j.Cancel(this);
+            }
+            return n;
+        }
+
+        Dictionary<string, object> StatusData()
+        {
+            return new Dictionary<string, object> {
+                { "state", PlayerState }, { "text", FoxyPolicy.StateText(PlayerState) },
+                { "jobs", jobs.ConvertAll(j => j.Req.Cmd) }, { "deferred", gate.DeferredCount }, { "blocked", EffectsBlocked } };
+        }
+
+        /// <summary>Contesta bien a la peticion (las internas no tienen cliente) y da null, para NewJob.</summary>
+        Job Answer(Request r, Dictionary<string, object> data)
+        {
+            if (r.Id != null) server.Send(FoxyServer.ResultOk(r.Id, data));
+            return null;
+        }
+
+        Job Refuse(Request r, string code, string message)
+        {
+            Fail(r, code, message);
+            return null;
+        }
+
+        public void Reply(Job job, Dictionary<string, object> data)
+        {
+            job.Replied = true;
+            Answer(job.Req, data);
+        }
+
+        public void Fail(Request r, string code, string message, string reason = null)
+        {
+            if (r.Id != null) server.Send(FoxyServer.ResultFail(r.Id, code, message, reason));
+            else Log(r.Cmd + ": " + code + " - " + message);
+        }
+
+        public void EffectEnded(Job job, string reason)
+        {
+            if (job.Req.Id != null)
+                server.Send(new Dictionary<string, object> { { "type", "effect_ended" }, { "id", job.Req.Id }, { "reason", reason } });
+        }
+
+        public void Event(string name, Dictionary<string, object> data)
+        {
+            server.Send(new Dictionary<string, object> { { "type", "event" }, { "name", name }, { "data", data } });
+        }
+
+        /// <summary>Arranca un comando propio del mod, sin cliente ni puerta.</summary>
+        public void RunInternal(string cmd, Dictionary<string, object> p, string user)
+        {
+            Request r = new Request();
+            r.Cmd = cmd; r.Params = p ?? new Dictionary<string, object>(); r.User = user ?? "";
+            StartRequest(r);
+        }
+
+        public bool RoundCarPending() { return jobs.Exists(j => j is RoundCarJob); }
+
+        public RoundGame ActiveRound
+        {
+            get { return MegaRamp.Active ? (RoundGame)MegaRamp : SpeedBomb.Active ? SpeedBomb : null; }
+        }
+
+        public bool EsCocheDeLaBomba(Vehicle v)
+        {
+            return v != null && SpeedBomb.Active && SpeedBomb.Car != null && SpeedBomb.Car.Handle == v.Handle;
+        }
+
+        public void BeginMegaRamp(MegaRampStartJob job, Ped me)
+        {
+            BeforeMinigameMove(job.Req.Cmd);
+            MegaRamp.Start(this, me, job.Req.Params);
+            Dictionary<string, object> d = MegaRamp.StateData();
+            d["model"] = MegaRamp.Ramp.ModelName; d["pieces"] = MegaRamp.Ramp.PieceCount;
+            Reply(job, d);
+        }
+
+        /// <summary>Saca al jugador del coche (si va dentro) y lo borra.</summary>
+        public void DeleteRoundCar(Ped me, Vehicle car)
+        {
+            if (car == null || !car.Exists()) return;
+            Vehicle cur = CurVeh(me);
+            if (cur != null && cur.Handle == car.Handle) EjectPlayer(me);
+            Untrack(car, true);
+        }
+
+        public void EjectPlayer(Ped me)
+        {
+            if (me != null && me.IsInVehicle()) Function.Call(Hash.CLEAR_PED_TASKS_IMMEDIATELY, me.Handle);
+        }
+
+        /// <summary>Solo una rampa a la vez: termina las rondas, menos except.</summary>
+        public void CancelRounds(Ped me, RoundGame except)
+        {
+            foreach (RoundGame g in new RoundGame[] { MegaRamp, SpeedBomb })
+                if (g != except && g.Active) g.Stop(this, me);
+        }
+
+        public void CancelRoundBuilds(string reason, Job except)
+        {
+            CancelJobs(j => j is MegaRampStartJob && j != except, reason);
+        }
+
+        public void ClearForGame(string reason, Ped me, RoundGame game) { EndGames(reason, me, game); }
+
+        /// <summary>Antes de empezar un juego se terminan los demas (keep sigue) y lo que se construia para ellos.</summary>
+        void EndGames(string reason, Ped me, object keep)
+        {
+            EndJail(reason);
+            if (keep != Koth) { CancelJobs(j => j is KothStartJob, reason); if (Koth.Active) Koth.Stop(me); }
+            if (keep != Chiliad) Chiliad.Stop(me);
+            if (keep != MegaRamp) CancelRoundBuilds(reason, null);
+            CancelRounds(me, keep as RoundGame);
+        }
+
+        public void EndJail(string reason) { CancelJobs(j => j.Req.Cmd == "jail", reason); }
+
+        /// <summary>Justo antes de llevar al jugador a un minijuego: fuera de la carcel y sin teleport a medias.</summary>
+        public void BeforeMinigameMove(string reason)
+        {
+            CancelJobs(j => j.Req.Cmd == "jail" || j is RandomTeleportJob, reason);
+        }
+
+        /// <summary>Mata al jugador por una regla del juego, salvo con el modo dios del mod.</summary>
+        public void TimeUpKill(Ped me, string cause)
+        {
+            if (me == null || me.IsDead || GodMode) return;
+            Function.Call(Hash.SET_PLAYER_INVINCIBLE, Game.Player.Handle, false);
+            me.Health = 0;
+        }
+
+        /// <summary>Al acabar un efecto que sacude la camara: sigue el de otro trabajo que la sacuda, o se para.</summary>
+        public void CamShakeEnded(Job job)
+        {
+            Job other = jobs.Find(j => j != job && j.UsesCamShake && !j.Ended);
+            if (other != null) other.Reapply(this);
+            else Function.Call(Hash.STOP_GAMEPLAY_CAM_SHAKING, true);
+        }
+
+        /// <summary>Tope de explosiones por segundo; con false, quien llama lo reintenta mas tarde.</summary>
+        public bool TryExplosion()
+        {
+            int now = Environment.TickCount;
+            if (now - explosionsAt >= 1000) { explosionsAt = now; explosions = 0; }
+            return ++explosions <= MaxExplosionsPerSecond;
+        }
+
+        public Ped Player()
+        {
+            Ped p = Game.Player.Character;
+            return p != null && p.Exists() ? p : null;
+        }
+
+        public bool InInterior(Ped p)
+        {
+            Vector3 at = PosOf(p);
+            return Function.Call<int>(Hash.GET_INTERIOR_AT_COORDS, at.X, at.Y, at.Z) != 0;
+        }
+
+        public static Vehicle CurVeh(Ped p) { return p != null && p.IsInVehicle() ? p.CurrentVehicle : null; }
+
+        /// <summary>Lo que se mueve al teletransportar: su vehiculo, o el jugador a pie.</summary>
+        public static Entity Mover(Ped p) { return (Entity)CurVeh(p) ?? p; }
+
+        public static Vector3 PosOf(Ped p) { return Mover(p).Position; }
+
+        public static bool HighUp(Ped p)
+        {
+            return Function.Call<float>(Hash.GET_ENTITY_HEIGHT_ABOVE_GROUND, Mover(p).Handle) > 30f;
+        }
+
+        public static void ParachuteIfHigh(Ped p, bool high)
+        {
+            if (high && p != null) p.Weapons.Give((WeaponHash)0xFBAB5776u, 1, false, true); // paracaidas
+        }
+
+        /// <summary>La caja del modelo: Y es el largo, X el ancho y Z el alto.</summary>
+        public static void ModelBox(Model m, out Vector3 min, out Vector3 max)
+        {
+            OutputArgument a = new OutputArgument(), b = new OutputArgument();
+            Function.Call(Hash.GET_MODEL_DIMENSIONS, m.Hash, a, b);
+            min = a.GetResult<Vector3>();
+            max = b.GetResult<Vector3>();
+        }
+
+        public IEnumerable<Tracked> Tracked { get { return tracked; } }
+
+        /// <summary>Lo que el mod creo; se borra al acabarse lifeMs (0 = nunca). pinned no lo quitan el tope ni un reemplazo.</summary>
+        public Tracked Track(Entity e, string kind, string label, string owner, int lifeMs, bool pinned = false)
+        {
+            Tracked t = FindTracked(e);
+            if (t == null) { t = new Tracked(); t.Ent = e; tracked.Add(t); }
+            t.Kind = kind;
+            t.Category = e is Vehicle ? "vehicle" : e is Ped ? "ped" : "prop";
+            t.Label = label;
+            t.Owner = owner;
+            t.ExpiresAt = lifeMs > 0 ? Environment.TickCount + lifeMs : 0;
+            t.Pinned = pinned;
+            return t;
+        }
+
+        public void Untrack(Entity e, bool delete)
+        {
+            Tracked t = FindTracked(e);
+            if (t != null)
+            {
+                tracked.Remove(t);
+                if (t.Blip != null && t.Blip.Exists()) t.Blip.Delete();
+            }
+            if (delete && e != null && e.Exists()) e.Delete();
+        }
+
+        public Tracked FindTracked(Entity e)
+        {
+            return e == null ? null : tracked.Find(t => t.Ent.Handle == e.Handle);
+        }
+
+        /// <summary>Hay sitio en la categoria si no esta en su tope, o si se puede quitar lo mas viejo que no este fijo.</summary>
+        public bool MakeRoom(string category)
+        {
+            int max = category == "vehicle" ? MaxVehicles : category == "ped" ? MaxPeds : MaxProps;
+            List<Tracked> mine = tracked.FindAll(t => t.Category == category);
+            if (mine.Count < max) return true;
+            Tracked old = mine.Find(t => !t.Pinned && !t.Hostile);
+            if (old == null) return false;
+            Untrack(old.Ent, true);
+            return true;
+        }
+
+        public void FeedLine(string title, string text)
+        {
+            int now = Environment.TickCount;
+            feed.Add(new FeedItem { Text = title + ": " + text, Born = now, Until = now + FeedMs });
+            if (feed.Count > MaxFeed) feed.RemoveAt(0);
+        }
+
+        public void ShowSign(string title, string subtitle, int ms)
+        {
+            signTitle.Caption = title;
+            signText.Caption = subtitle;
+            signUntil = Environment.TickCount + ms;
+        }
+
+        void Draw(int now)
+        {
+            feed.RemoveAll(f => now - f.Until >= 0);
+            for (int i = 0; i < feed.Count; i++)
+            {
+                feedText.Caption = feed[i].Text;
+                feedText.Position = new PointF(30f, 420f + i * 26f);
+                feedText.Draw();
+            }
+            if (now - signUntil < 0) { signTitle.Draw(); signText.Draw(); }
+            foreach (Tracked t in tracked)
+            {
+                if (string.IsNullOrEmpty(t.Label) || !t.Ent.Exists()) continue;
+                PointF at = GTA.UI.Screen.WorldToScreen(t.Ent.Position + new Vector3(0f, 0f, t.TagZ));
+                if (at.IsEmpty) continue;
+                tagText.Caption = t.Label;
+                tagText.Position = at;
+                tagText.Draw();
+            }
+        }
+
+        public void Log(string line)
+        {
+            try { File.AppendAllText(LogPath, DateTime.Now.ToString("HH:mm:ss ") + line + Environment.NewLine); } catch { }
+        }
+
+        public void LogError(string where, Exception ex) { Log("ERROR en " + where + ": " + ex); }
+
+        void OnKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == godKey)
+            {
+                GodMode = !GodMode;
+                Function.Call(Hash.SET_PLAYER_INVINCIBLE, Game.Player.Handle, GodMode);
+                FeedLine("TalteTor", GodMode ? "Modo dios activado" : "Modo dios desactivado");
+            }
+            else if (e.KeyCode == blockKey)
+            {
+                EffectsBlocked = !EffectsBlocked;
+                FeedLine("TalteTor", EffectsBlocked ? "Efectos bloqueados" : "Efectos permitidos");
+            }
+        }
+
+        void OnAborted(object sender, EventArgs e)
+        {
+            gate.FailAll(Fail, "aborted", "El mod se detuvo");
+            Ped me = Player();
+            EndGames("aborted", me, null);
+            CancelJobs(j => true, "aborted");
+            foreach (Tracked t in tracked.ToArray()) Untrack(t.Ent, true);
+            server.Stop();
         }
     }
 }
