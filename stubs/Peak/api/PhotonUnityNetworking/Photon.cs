@@ -7,7 +7,7 @@ namespace Photon.Realtime
 {
     public class Room
     {
-        public int PlayerCount { get; internal set; }
+        public int PlayerCount { get; }
         internal Room(int jugadores) { PlayerCount = jugadores; }
     }
 }

@@ -94,7 +94,7 @@ namespace UnityEngine
         internal static readonly List<string> Dibujado = new List<string>();
         public static Color color { get; set; } = Color.white;
         public static GUISkin skin { get; } = new GUISkin();
-        public static void DrawTexture(Rect position, Texture image) => Dibujado.Add("textura " + position.width + "x" + position.height);
+        public static void DrawTexture(Rect position, Texture image) { }
         public static void Label(Rect position, string text, GUIStyle style) => Dibujado.Add(text);
     }
 
