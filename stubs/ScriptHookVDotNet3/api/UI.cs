@@ -78,6 +78,13 @@ namespace GTA.UI
 
         public static void Add(string kind, string text) { Lines.Enqueue(kind + ": " + text); }
 
+        /// <summary>Nothing shown yet (a new world).</summary>
+        internal static void Clear()
+        {
+            drawn.Clear();
+            Lines.Clear();
+        }
+
         /// <summary>Text drawn each frame in one slot; shown again only when it changes.</summary>
         public static void Drawn(string slot, string text)
         {

@@ -300,7 +300,7 @@ namespace GTA
             Blips.Clear();
             explosions.Clear();
             Shots.Clear();
-            Shown.Lines.Clear();
+            Shown.Clear();
             ResetNatives();
             diedAt = -1;
             restartAt = null;
