@@ -13,7 +13,7 @@ namespace GTA
         // outdoors, screen faded in, collision loaded, the player in control) until the stand-in's user (a test) changes it.
         public static bool MissionActive, LoadingScreen, PauseMenu, Cutscene, PlayerSwitch, BeingArrested;
         public static bool ScreenFadedIn, CollisionLoaded, PlayerControl;
-        /// <summary>The interior at every point and around every entity; 0 is outdoors.</summary>
+        /// <summary>The interior at every point; 0 is outdoors.</summary>
         public static int Interior;
 
         /// <summary>Models loaded by Request until released, and the anim sets and particle assets requested until removed.</summary>
@@ -86,7 +86,6 @@ namespace GTA
             [Hash.IS_SCREEN_FADED_IN] = a => ScreenFadedIn,
             [Hash.HAS_COLLISION_LOADED_AROUND_ENTITY] = a => CollisionLoaded,
             [Hash.GET_INTERIOR_AT_COORDS] = a => Interior,
-            [Hash.GET_INTERIOR_FROM_ENTITY] = a => Interior,
 
             [Hash.REQUEST_ANIM_SET] = a => assets.Add((string)a[0]),
             [Hash.HAS_ANIM_SET_LOADED] = a => assets.Contains((string)a[0]),
