@@ -215,7 +215,7 @@ namespace GTA
 
     public static class Game
     {
-        internal static readonly Stopwatch clock = new Stopwatch();
+        internal static readonly Stopwatch clock = Stopwatch.StartNew();
         public static Player Player { get { World.Respawn(); return World.player; } }
         public static string Version { get { return "ScriptHookVDotNet3 stand-in"; } }
         /// <summary>Milliseconds of game time: real time since the world was made (World.Reset).</summary>
