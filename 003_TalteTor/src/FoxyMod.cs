@@ -274,9 +274,7 @@ namespace TalteTor
             if (now - statusAt >= FoxyServer.StatusEveryMs)
             {
                 statusAt = now;
-                Dictionary<string, object> st = StatusData();
-                st["type"] = "status";
-                server.Send(st);
+                server.Send(StatusData(new Dictionary<string, object> { { "type", "status" } }));
             }
             foreach (Tracked t in tracked.ToArray())
                 if (!t.Ent.Exists() || (t.ExpiresAt != 0 && now - t.ExpiresAt >= 0)) Untrack(t.Ent, true);
@@ -324,7 +322,7 @@ namespace TalteTor
             switch (r.Cmd)
             {
                 case "ping": return Answer(r, new Dictionary<string, object> { { "pong", true } });
-                case "status": return Answer(r, StatusData());
+                case "status": return Answer(r, StatusData(new Dictionary<string, object>()));
                 case "cleanup":
                 {
                     int cancelled = CancelJobs(j => true, r.Cmd), deleted = 0;
@@ -447,11 +445,15 @@ namespace TalteTor
             return n;
         }
 
-        Dictionary<string, object> StatusData()
+        /// <summary>El estado del jugador con su texto, los trabajos en curso y lo que espera, en d.</summary>
+        Dictionary<string, object> StatusData(Dictionary<string, object> d)
         {
-            return new Dictionary<string, object> {
-                { "state", PlayerState }, { "text", FoxyPolicy.StateText(PlayerState) },
-                { "jobs", jobs.ConvertAll(j => j.Req.Cmd) }, { "deferred", gate.DeferredCount }, { "blocked", EffectsBlocked } };
+            d["state"] = PlayerState;
+            d["text"] = FoxyPolicy.StateText(PlayerState);
+            d["jobs"] = jobs.ConvertAll(j => j.Req.Cmd);
+            d["deferred"] = gate.DeferredCount;
+            d["blocked"] = EffectsBlocked;
+            return d;
         }
 
         /// <summary>Contesta bien a la peticion (las internas no tienen cliente) y da null, para NewJob.</summary>
