@@ -779,7 +779,7 @@ static class FoxyMk64 {
         WF(basa + G_LAP_PCT, pctVuelta);
         WF(basa + G_COMPLETION, vueltaO + pctVuelta);
         // The points passed are lap × points per path + target. For example, 1 × 400 + 200 = 600.
-        W32(basa + G_TRAVERSED, vueltaO * U16(basa + G_PATHCOUNT) + destino);
+        W32(basa + G_TRAVERSED, vueltaO * cuenta + destino);
         return (elPrimero ? "delante" : "detras") + " del piloto " + on + " (iba en el puesto " + (miRango + 1)
              + " de " + rivales.Count + "; vuelta " + vueltaMia + " -> " + vueltaO + ", punto " + destino + " de " + cuenta
              + ", el rival en el " + q + ")" + nota;
@@ -898,7 +898,7 @@ static class FoxyMk64 {
             if (estado != "carrera") { Log("DESCARTADA " + quien + ": no hay carrera en marcha (" + estado + ")"); continue; }
             // Item commands only join the queue here. Being queued already counts as handled for
             // filaHecho.
-            if (a == "objeto") { ObjetoAFila(num, n, quien); continue; } // cola: salen de a una, cada una en su casillero libre
+            if (a == "objeto") { ObjetoAFila(num, n.Split(' ')[0], quien); continue; } // cola: salen de a una, cada una en su casillero libre
             ordenActual = quien;
             try {
                 Log("OK " + quien + ": " + Ejecutar(a, n));
