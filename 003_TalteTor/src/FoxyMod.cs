@@ -257,6 +257,7 @@ namespace TalteTor
             try { server.Start(); FeedLine("TalteTor", "Escuchando en 127.0.0.1:" + port); }
             catch (Exception ex) { LogError("servidor", ex); FeedLine("TalteTor", "No se pudo abrir el puerto " + port); }
             FeedLine("TalteTor", godKey + ": modo dios, " + blockKey + ": bloquear efectos");
+            SpawnRampJob.PreloadRamps();
             Tick += OnTick;
             KeyDown += OnKeyDown;
             Aborted += OnAborted;
@@ -319,6 +320,14 @@ namespace TalteTor
         Job NewJob(Request r, Ped me)
         {
             Dictionary<string, object> p = r.Params;
+            // Un efecto con duracion que ya corre se alarga (y su plazo con el) en vez de empezar otro.
+            Job same = jobs.Find(j => j.IsTimed && !j.Ended && j.Req.Cmd == r.Cmd);
+            int added;
+            if (same != null && same.TryExtend(this, r, out added))
+            {
+                same.Deadline += added;
+                return Answer(r, new Dictionary<string, object> { { "addedSec", added / 1000 }, { "remainingSec", same.RemainingMs / 1000 } });
+            }
             switch (r.Cmd)
             {
                 case "ping": return Answer(r, new Dictionary<string, object> { { "pong", true } });
@@ -387,6 +396,83 @@ namespace TalteTor
                     if (r.Cmd == "speedbomb_stop") SpeedBomb.Stop(this, me);
                     else SpeedBomb.ChangeLimit(FoxyJson.Int(p, "kmh", 10, -100, 100), FoxyJson.Int(p, "durationSec", 30, 1, 600));
                     return Answer(r, SpeedBomb.StateData());
+
+                case "invincible": return new InvincibleEffect(p);
+                case "super_jump": return new SuperJumpEffect(p);
+                case "slow_motion": return new SlowMotionEffect(p);
+                case "drunk": return new DrunkEffect(p);
+                case "fireworks": return new FireworksEffect(p);
+                case "jail": return new JailEffect(p);
+                case "earthquake": return new EarthquakeEffect(p);
+                case "black_hole": return new BlackHoleEffect(p);
+                case "meteor_shower": return new MeteorShowerEffect(p);
+                case "truck_crash": return new TruckCrashJob(p, r.User);
+                case "ramp_vehicles": return new RampVehiclesJob(p, r.User);
+                case "log_rain": return new LogRainJob(p, r.User);
+                case "random_teleport": return new RandomTeleportJob(p);
+                case "npc_to_pig": return new NpcToPigJob(p, r.User);
+                case "spawn_vehicle": return new SpawnVehicleJob(p, r.User);
+                case "spawn_ramp": return new SpawnRampJob(p, r.User);
+
+                // Al jugador y a su vehiculo, aqui mismo.
+                case "heal":
+                    me.Health = me.MaxHealth;
+                    me.Armor = 100;
+                    return Answer(r, new Dictionary<string, object> { { "health", me.Health }, { "armor", me.Armor } });
+                case "set_wanted": case "max_wanted": case "clear_wanted":
+                {
+                    int level = r.Cmd == "max_wanted" ? 5 : r.Cmd == "clear_wanted" ? 0 : FoxyJson.Int(p, "level", 1, 0, 5);
+                    Game.Player.WantedLevel = level;
+                    return Answer(r, new Dictionary<string, object> { { "level", level } });
+                }
+                case "kill_player":
+                    TimeUpKill(me, r.Cmd);
+                    return Answer(r, new Dictionary<string, object> { { "killed", me.IsDead } });
+                case "ragdoll":
+                {
+                    int ms = FoxyJson.Int(p, "durationSec", 3, 1, 10) * 1000;
+                    Function.Call(Hash.SET_PED_TO_RAGDOLL, me.Handle, ms, ms, 0, false, false, false);
+                    return Answer(r, new Dictionary<string, object> { { "durationSec", ms / 1000 } });
+                }
+                case "give_weapon":
+                {
+                    // El nombre del arma es el de WeaponHash (pistol, rpg, minigun...), sin mayusculas que valgan.
+                    string name = FoxyJson.Str(p, "weapon", "Pistol");
+                    WeaponHash w;
+                    if (!Enum.TryParse(name, true, out w) || !Enum.IsDefined(typeof(WeaponHash), w))
+                        return Refuse(r, "bad_weapon", "Arma desconocida: " + FoxyText.Clean(name, 30));
+                    int ammo = FoxyJson.Int(p, "ammo", 250, 1, 9999);
+                    me.Weapons.Give(w, ammo, true, true);
+                    return Answer(r, new Dictionary<string, object> { { "weapon", w.ToString() }, { "ammo", ammo } });
+                }
+                case "remove_weapons":
+                    me.Weapons.RemoveAll();
+                    return Answer(r, new Dictionary<string, object>());
+                case "break_vehicle": case "delete_player_vehicle":
+                {
+                    Vehicle v = CurVeh(me);
+                    if (v == null) return Refuse(r, "no_vehicle", "El jugador no va en un vehiculo");
+                    string name = Game.GetLocalizedString(v.DisplayName);
+                    if (string.IsNullOrEmpty(name) || name == "NULL") name = v.DisplayName;
+                    if (r.Cmd == "break_vehicle") Wreck.Apply(v, this); else DeleteRoundCar(me, v);
+                    return Answer(r, new Dictionary<string, object> { { "name", FoxyText.Clean(name, 30) } });
+                }
+                case "break_vehicles": case "explode_vehicles":
+                {
+                    // Los de alrededor, no el del jugador; las explosiones, dentro de su tope.
+                    Vehicle cur = CurVeh(me);
+                    int n = 0;
+                    foreach (Vehicle v in World.GetNearbyVehicles(PosOf(me), FoxyJson.Float(p, "radius", 40f, 5f, 100f)))
+                    {
+                        if (v.IsDead || (cur != null && v.Handle == cur.Handle)) continue;
+                        if (r.Cmd == "break_vehicles") Wreck.Apply(v, this);
+                        else if (TryExplosion()) v.Explode();
+                        else break;
+                        n++;
+                    }
+                    if (n == 0) return Refuse(r, "no_targets", "No habia vehiculos cerca");
+                    return Answer(r, new Dictionary<string, object> { { "count", n } });
+                }
 
                 // Interno (RunInternal): no esta en la lista del servidor.
                 case "round_car":
@@ -559,7 +645,12 @@ namespace TalteTor
             CancelRounds(me, keep as RoundGame);
         }
 
-        public void EndJail(string reason) { CancelJobs(j => j.Req.Cmd == "jail", reason); }
+        /// <summary>La carcel en curso acaba con este motivo en su effect_ended; la que aun no contesto se cancela.</summary>
+        public void EndJail(string reason)
+        {
+            jobs.FindAll(j => j is JailEffect && j.Replied).ForEach(j => ((JailEffect)j).Stop(this, reason));
+            CancelJobs(j => j.Req.Cmd == "jail", reason);
+        }
 
         /// <summary>Justo antes de llevar al jugador a un minijuego: fuera de la carcel y sin teleport a medias.</summary>
         public void BeforeMinigameMove(string reason)

@@ -195,8 +195,6 @@ public class ProtocolTests : Connected
         Dictionary<string, object> minigame = c.Failed(game, "3");
         Assert.Equal("unsupported", Client.S(minigame, "code"));
         Assert.Contains("minijuego", Client.S(minigame, "message"));
-        c.Cmd("4", "spawn_vehicle");
-        Assert.Equal("unsupported", Client.S(c.Failed(game, "4"), "code"));
     }
 
     [Fact]

@@ -51,6 +51,7 @@ namespace GTA
         }
 
         public void Remove(WeaponHash weaponHash) { owned.Remove(weaponHash); }
+        public void RemoveAll() { owned.Clear(); }
     }
 
     /// <summary>
@@ -71,7 +72,7 @@ namespace GTA
             Model = model;
             this.position = position;
             rotation = Quaternion.FromRotation(0, 0, heading);
-            Health = health;
+            Health = MaxHealth = health;
             World.entities.Add(this);
         }
 
@@ -84,6 +85,7 @@ namespace GTA
         public virtual Vector3 Velocity { get { return velocity; } set { velocity = value; } }
         public float Speed { get { return Velocity.Length(); } }
         public int Health { get; set; }
+        public int MaxHealth { get; set; }
         public bool IsDead { get { return Health <= 0; } }
         /// <summary>Settable by the stand-in's user: the plain world has no water.</summary>
         public bool IsInWater { get; set; }
@@ -127,6 +129,7 @@ namespace GTA
 
         internal Ped(Model model, Vector3 position, float heading) : base(model, position, heading, 200) { }
         public WeaponCollection Weapons { get; } = new WeaponCollection();
+        public int Armor { get; set; }
         /// <summary>Settable by the stand-in's user: the plain world has no water.</summary>
         public bool IsSwimming { get; set; }
 
@@ -211,6 +214,8 @@ namespace GTA
         public Ped Character { get; }
         /// <summary>The player's number in the natives that take a player (0: the one player).</summary>
         public int Handle { get { return 0; } }
+        /// <summary>Stars, 0..5; the plain world has no police to send.</summary>
+        public int WantedLevel { get; set; }
     }
 
     public static class Game
@@ -357,6 +362,11 @@ namespace GTA
         public static Ped[] GetNearbyPeds(Vector3 position, float radius)
         {
             return GetNearbyEntities(position, radius).OfType<Ped>().ToArray();
+        }
+
+        public static Vehicle[] GetNearbyVehicles(Vector3 position, float radius)
+        {
+            return GetNearbyEntities(position, radius).OfType<Vehicle>().ToArray();
         }
 
         /// <summary>Null unless the model is a vehicle.</summary>
