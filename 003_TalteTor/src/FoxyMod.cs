@@ -277,6 +277,8 @@ namespace TalteTor
                 statusAt = now;
                 server.Send(StatusData(new Dictionary<string, object> { { "type", "status" } }));
             }
+            // Las cuadrillas (atacantes, bandas, aliados) siguen a lo suyo; cada muerte se avisa antes de que caduque.
+            CrewAi.Tick(this, now);
             foreach (Tracked t in tracked.ToArray())
                 if (!t.Ent.Exists() || (t.ExpiresAt != 0 && now - t.ExpiresAt >= 0)) Untrack(t.Ent, true);
             // Los relojes de los juegos son de tiempo real.
@@ -473,6 +475,9 @@ namespace TalteTor
                     if (n == 0) return Refuse(r, "no_targets", "No habia vehiculos cerca");
                     return Answer(r, new Dictionary<string, object> { { "count", n } });
                 }
+
+                case "spawn_attackers": case "monkey_killers": case "ballas_squad": case "ballas_car": case "gang_allies":
+                    return new CrewJob(r.Cmd, p, r.User);
 
                 // Interno (RunInternal): no esta en la lista del servidor.
                 case "round_car":
@@ -790,10 +795,12 @@ namespace TalteTor
             if (now - signUntil < 0) { signTitle.Draw(); signText.Draw(); }
             foreach (Tracked t in tracked)
             {
-                if (string.IsNullOrEmpty(t.Label) || !t.Ent.Exists()) continue;
+                // El apodo de un pandillero va en lugar de la etiqueta.
+                string tag = t.Nick ?? t.Label;
+                if (string.IsNullOrEmpty(tag) || !t.Ent.Exists()) continue;
                 PointF at = GTA.UI.Screen.WorldToScreen(t.Ent.Position + new Vector3(0f, 0f, t.TagZ));
                 if (at.IsEmpty) continue;
-                tagText.Caption = t.Label;
+                tagText.Caption = tag;
                 tagText.Position = at;
                 tagText.Draw();
             }

@@ -25,8 +25,9 @@ namespace GTA
             "train 3 14 4.5 freight freightcar freightcont1 freightcont2 freightgrain tankercar metrotrain",
             "boat 3 7 3 submersible submersible2 avisa",
             "boat 14 110 18 kosatka",
-            "human 0.6 0.4 1.8 player_zero a_m_y_hipster_01",
-            "animal 0.6 1.3 0.9 a_c_pig",
+            "human 0.6 0.4 1.8 player_zero a_m_y_hipster_01 g_m_y_lost_01 g_m_y_mexgoon_01 g_m_y_salvagoon_01 g_m_y_ballaeast_01 "
+                + "g_m_y_ballaorig_01 g_m_y_ballasout_01 g_m_y_famca_01 g_m_y_famdnf_01 g_m_y_famfor_01",
+            "animal 0.6 1.3 0.9 a_c_pig", "animal 0.6 0.5 1.3 a_c_chimp",
             "prop 1 8 1 prop_log_01 prop_log_02 prop_log_03 prop_log_aa prop_log_ab prop_log_ac prop_log_ad prop_log_ae prop_log_af",
             "prop 3 4 1 prop_mp_ramp_01", "prop 4 6 1.8 prop_mp_ramp_02", "prop 5 9 2.8 prop_mp_ramp_03",
             "prop 12 20 1 stt_prop_stunt_track_straight",
@@ -64,7 +65,7 @@ namespace GTA
         /// <summary>The model of a hash the natives get, default when the world has none.</summary>
         internal static Model Of(object hash) { return byHash.TryGetValue(Convert.ToInt32(hash), out string n) ? new Model(n) : default(Model); }
 
-        static int HashOf(string s)
+        internal static int HashOf(string s)
         {
             uint h = 0;
             foreach (char c in s) { h += c; h += h << 10; h ^= h >> 6; }

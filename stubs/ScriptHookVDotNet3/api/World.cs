@@ -20,6 +20,7 @@ namespace GTA
         PipeBomb = 3125143736,
         ProximityMine = 2874559379,
         Firework = 2138347493,
+        MicroSMG = 324215364,
     }
 
     public struct WeaponAsset
@@ -112,6 +113,13 @@ namespace GTA
         public void Delete() { World.entities.Remove(this); }
         public void AttachTo(Entity entity) { attachedTo = entity; }
         public bool IsAttachedTo(Entity entity) { return attachedTo != null && attachedTo == entity; }
+        /// <summary>A blip on the map that stays on the entity.</summary>
+        public Blip AddBlip()
+        {
+            Blip blip = new Blip(Position, this);
+            World.Blips.Add(blip);
+            return blip;
+        }
 
         public override int GetHashCode() { return Handle; }
         public override bool Equals(object obj) { return obj is Entity e && e.Handle == Handle; }
@@ -120,18 +128,20 @@ namespace GTA
         public static implicit operator InputArgument(Entity value) { return new InputArgument(value?.Handle ?? 0); }
     }
 
-    public enum VehicleSeat { Driver }
+    public enum VehicleSeat { Driver, Passenger, LeftRear, RightRear }
 
     /// <summary>A ped in a vehicle is where the vehicle is, and turns and moves with it.</summary>
     public sealed class Ped : Entity
     {
         Vehicle vehicle;
+        VehicleSeat seat;
 
         internal Ped(Model model, Vector3 position, float heading) : base(model, position, heading, 200) { }
         public WeaponCollection Weapons { get; } = new WeaponCollection();
         public int Armor { get; set; }
         /// <summary>Settable by the stand-in's user: the plain world has no water.</summary>
         public bool IsSwimming { get; set; }
+        public RelationshipGroup RelationshipGroup { get; set; }
 
         public Vehicle CurrentVehicle
         {
@@ -156,9 +166,10 @@ namespace GTA
         public void SetIntoVehicle(Vehicle vehicle, VehicleSeat seat)
         {
             Leave();
-            if (vehicle.driver != null) vehicle.driver.Leave();
+            if (vehicle.seats.TryGetValue(seat, out Ped other)) other.Leave();
             this.vehicle = vehicle;
-            vehicle.driver = this;
+            this.seat = seat;
+            vehicle.seats[seat] = this;
         }
 
         /// <summary>Gets out at once, beside the vehicle on its left.</summary>
@@ -167,7 +178,7 @@ namespace GTA
             if (vehicle == null) return;
             base.Position = vehicle.GetOffsetPosition(new Vector3(-2, 0, 0));
             base.Quaternion = vehicle.Quaternion;
-            if (vehicle.driver == this) vehicle.driver = null;
+            if (vehicle.seats.TryGetValue(seat, out Ped p) && p == this) vehicle.seats.Remove(seat);
             vehicle = null;
         }
     }
@@ -179,14 +190,23 @@ namespace GTA
 
     public sealed class Vehicle : Entity
     {
-        internal Ped driver;
+        /// <summary>Who sits in each seat.</summary>
+        internal readonly Dictionary<VehicleSeat, Ped> seats = new Dictionary<VehicleSeat, Ped>();
 
         internal Vehicle(Model model, Vector3 position, float heading) : base(model, position, heading, 1000) { }
 
         public VehicleModCollection Mods { get; } = new VehicleModCollection();
         /// <summary>The game's text label of the model's name (Game.GetLocalizedString gives the text).</summary>
         public string DisplayName { get { return Model.ToString().ToUpperInvariant(); } }
-        public Ped Driver { get { return driver != null && driver.CurrentVehicle == this ? driver : null; } }
+        public Ped Driver { get { return seats.TryGetValue(VehicleSeat.Driver, out Ped d) && d.CurrentVehicle == this ? d : null; } }
+
+        /// <summary>A new ped of the model, seated; null unless the model is a ped.</summary>
+        public Ped CreatePedOnSeat(VehicleSeat seat, Model model)
+        {
+            Ped p = World.CreatePed(model, Position, Heading);
+            p?.SetIntoVehicle(this, seat);
+            return p;
+        }
 
         /// <summary>Upright on its wheels on the ground under it, heading kept.</summary>
         public void PlaceOnGround()
@@ -233,12 +253,16 @@ namespace GTA
     }
 
     public enum BlipSprite { Race, RaceFinish }
-    public enum BlipColor { Yellow3 }
+    public enum BlipColor { Yellow3, Red, Blue }
 
     public sealed class Blip
     {
-        internal Blip(Vector3 position) { Position = position; }
-        public Vector3 Position { get; }
+        readonly Vector3 position;
+        readonly Entity entity;
+
+        internal Blip(Vector3 position, Entity entity) { this.position = position; this.entity = entity; }
+        /// <summary>Where it was made, or where its entity is.</summary>
+        public Vector3 Position { get { return entity?.Position ?? position; } }
         public BlipSprite Sprite { get; set; }
         public BlipColor Color { get; set; }
         public float Scale { get; set; }
@@ -246,6 +270,28 @@ namespace GTA
         public bool ShowRoute { get; set; }
         public bool Exists() { return World.Blips.Contains(this); }
         public void Delete() { World.Blips.Remove(this); }
+    }
+
+    public enum Relationship { Companion, Respect, Like, Neutral, Dislike, Hate }
+
+    /// <summary>A relationship group, by the hash of its name; the world keeps how each group stands to the others.</summary>
+    public struct RelationshipGroup
+    {
+        internal RelationshipGroup(string name) { Hash = Model.HashOf(name); }
+        public int Hash { get; }
+
+        public void SetRelationshipBetweenGroups(RelationshipGroup targetGroup, Relationship relationship, bool bidirectionally)
+        {
+            World.relationships[(Hash, targetGroup.Hash)] = relationship;
+            if (bidirectionally) World.relationships[(targetGroup.Hash, Hash)] = relationship;
+        }
+
+        /// <summary>Neutral until set; a group with itself is Companion.</summary>
+        public Relationship GetRelationshipBetweenGroups(RelationshipGroup targetGroup)
+        {
+            if (targetGroup.Hash == Hash) return Relationship.Companion;
+            return World.relationships.TryGetValue((Hash, targetGroup.Hash), out Relationship r) ? r : Relationship.Neutral;
+        }
     }
 
     public enum IntersectFlags { Everything }
@@ -271,6 +317,7 @@ namespace GTA
         public static readonly List<Blip> Blips = new List<Blip>();
         static readonly List<Explosion> explosions = new List<Explosion>();
         internal static Player player;
+        internal static readonly Dictionary<(int, int), Relationship> relationships = new Dictionary<(int, int), Relationship>();
         static int diedAt = -1;
         static Vector3? restartAt;
         static float restartHeading;
@@ -305,13 +352,18 @@ namespace GTA
             Blips.Clear();
             explosions.Clear();
             Shots.Clear();
+            relationships.Clear();
             Shown.Clear();
             ResetNatives();
             diedAt = -1;
             restartAt = null;
             Game.clock.Restart();
             player = new Player(new Ped(new Model("player_zero"), new Vector3(), 0));
+            player.Character.RelationshipGroup = AddRelationshipGroup("PLAYER");
         }
+
+        /// <summary>The group of that name (the same group for the same name).</summary>
+        public static RelationshipGroup AddRelationshipGroup(string groupName) { return new RelationshipGroup(groupName); }
 
         internal static Entity Find(int handle) { return entities.Find(e => e.Handle == handle); }
 
@@ -391,7 +443,7 @@ namespace GTA
 
         public static Blip CreateBlip(Vector3 position)
         {
-            Blip blip = new Blip(position);
+            Blip blip = new Blip(position, null);
             Blips.Add(blip);
             return blip;
         }

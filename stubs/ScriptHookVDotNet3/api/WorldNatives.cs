@@ -20,6 +20,9 @@ namespace GTA
         internal static readonly HashSet<string> loadedModels = new HashSet<string>();
         static readonly HashSet<string> assets = new HashSet<string>();
 
+        /// <summary>Whom each ped fights, from its combat task until it is given another task or its tasks are cleared.</summary>
+        static readonly Dictionary<int, int> fights = new Dictionary<int, int>();
+
         sealed class Called { public Hash Hash; public object[] Args; }
         static readonly List<Called> calls = new List<Called>();
 
@@ -30,6 +33,7 @@ namespace GTA
             Interior = 0;
             loadedModels.Clear();
             assets.Clear();
+            fights.Clear();
             lock (calls) calls.Clear();
         }
 
@@ -121,7 +125,16 @@ namespace GTA
             [Hash.SET_ENTITY_VELOCITY] = a => On(a, e => e.Velocity = At(a, 1)),
             [Hash.SET_VEHICLE_FORWARD_SPEED] = a => On(a, e => e.Velocity = e.ForwardVector * F(a[1])),
             [Hash.PLACE_OBJECT_ON_GROUND_PROPERLY] = a => On(a, e => e.Position = new Vector3(e.Position.X, e.Position.Y, GroundUnder(e.Position, e) + e.Model.Size.Z / 2)),
-            [Hash.CLEAR_PED_TASKS_IMMEDIATELY] = a => On(a, e => (e as Ped)?.Leave()),
+            [Hash.CLEAR_PED_TASKS_IMMEDIATELY] = a => { fights.Remove(I(a[0])); return On(a, e => (e as Ped)?.Leave()); },
+            // (ped, target ped, ...): a combat task; the others end it
+            [Hash.TASK_COMBAT_PED] = a => fights[I(a[0])] = I(a[1]),
+            [Hash.TASK_PUT_PED_DIRECTLY_INTO_MELEE] = a => fights[I(a[0])] = I(a[1]),
+            [Hash.TASK_FOLLOW_TO_OFFSET_OF_ENTITY] = a => fights.Remove(I(a[0])),
+            [Hash.TASK_VEHICLE_CHASE] = a => fights.Remove(I(a[0])),
+            [Hash.TASK_DRIVE_BY] = a => fights.Remove(I(a[0])),
+            // (ped, target ped): fighting it, both alive
+            [Hash.IS_PED_IN_COMBAT] = a => fights.TryGetValue(I(a[0]), out int t) && t == I(a[1])
+                && Find(t)?.IsDead == false && Find(I(a[0]))?.IsDead == false,
             [Hash.TASK_LEAVE_ANY_VEHICLE] = a => On(a, e => (e as Ped)?.Leave()),
         };
 
