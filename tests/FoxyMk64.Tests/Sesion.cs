@@ -23,6 +23,8 @@ public class Sesion : IDisposable {
     readonly Thread hilo;
 
     public Sesion() {
+        // FoxyMk64 toma el primer Spaghettify que halla: si otra corrida de estas pruebas tiene el suyo, se espera.
+        Hasta(() => Process.GetProcessesByName("Spaghettify").Length == 0, 90);
         Arrancar();
         Campo("rutaRevisada").SetValue(null, Proceso.MainModule.FileName);
         Campo("rutaBuena").SetValue(null, true);
