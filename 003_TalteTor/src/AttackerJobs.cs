@@ -73,10 +73,8 @@ namespace TalteTor
             label = FoxyText.Clean(FoxyJson.Str(p, "label", user), 24);
             modelName = models[FoxyMod.Rnd.Next(models.Length)];
             loader = new ModelLoader(new Model(modelName));
-            // El arma va por su nombre en WeaponHash (pistol, microsmg...), sin mayusculas que valgan.
             weaponName = melee ? null : FoxyJson.Str(p, "weapon", defWeapon);
-            badWeapon = weaponName != null
-                && (!Enum.TryParse(weaponName, true, out weapon) || !Enum.IsDefined(typeof(WeaponHash), weapon));
+            badWeapon = weaponName != null && !FoxyMod.WeaponByName(weaponName, out weapon);
         }
 
         public override bool Step(FoxyMod mod)

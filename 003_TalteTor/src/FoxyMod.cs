@@ -438,10 +438,9 @@ namespace TalteTor
                 }
                 case "give_weapon":
                 {
-                    // El nombre del arma es el de WeaponHash (pistol, rpg, minigun...), sin mayusculas que valgan.
                     string name = FoxyJson.Str(p, "weapon", "Pistol");
                     WeaponHash w;
-                    if (!Enum.TryParse(name, true, out w) || !Enum.IsDefined(typeof(WeaponHash), w))
+                    if (!WeaponByName(name, out w))
                         return Refuse(r, "bad_weapon", "Arma desconocida: " + FoxyText.Clean(name, 30));
                     int ammo = FoxyJson.Int(p, "ammo", 250, 1, 9999);
                     me.Weapons.Give(w, ammo, true, true);
@@ -697,6 +696,12 @@ namespace TalteTor
         {
             Vector3 at = PosOf(p);
             return Function.Call<int>(Hash.GET_INTERIOR_AT_COORDS, at.X, at.Y, at.Z) != 0;
+        }
+
+        // El nombre del arma es el de WeaponHash (pistol, rpg, microsmg...), sin mayusculas que valgan.
+        public static bool WeaponByName(string name, out WeaponHash w)
+        {
+            return Enum.TryParse(name, true, out w) && Enum.IsDefined(typeof(WeaponHash), w);
         }
 
         public static Vehicle CurVeh(Ped p) { return p != null && p.IsInVehicle() ? p.CurrentVehicle : null; }
