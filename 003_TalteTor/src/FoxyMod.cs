@@ -463,14 +463,16 @@ namespace TalteTor
                     // Los de alrededor, no el del jugador; las explosiones, dentro de su tope.
                     Vehicle cur = CurVeh(me);
                     int n = 0;
+                    bool capped = false;
                     foreach (Vehicle v in World.GetNearbyVehicles(PosOf(me), FoxyJson.Float(p, "radius", 40f, 5f, 100f)))
                     {
                         if (v.IsDead || (cur != null && v.Handle == cur.Handle)) continue;
                         if (r.Cmd == "break_vehicles") Wreck.Apply(v, this);
                         else if (TryExplosion()) v.Explode();
-                        else break;
+                        else { capped = true; break; }
                         n++;
                     }
+                    if (capped && n == 0) return Refuse(r, "budget", "Limite de explosiones por segundo alcanzado");
                     if (n == 0) return Refuse(r, "no_targets", "No habia vehiculos cerca");
                     return Answer(r, new Dictionary<string, object> { { "count", n } });
                 }
@@ -762,13 +764,13 @@ namespace TalteTor
             return e == null ? null : tracked.Find(t => t.Ent.Handle == e.Handle);
         }
 
-        /// <summary>Hay sitio en la categoria si no esta en su tope, o si se puede quitar lo mas viejo que no este fijo.</summary>
+        /// <summary>Hay sitio en la categoria si no esta en su tope, o si se puede quitar lo mas viejo que no este fijo (un atacante, solo muerto).</summary>
         public bool MakeRoom(string category)
         {
             int max = category == "vehicle" ? MaxVehicles : category == "ped" ? MaxPeds : MaxProps;
             List<Tracked> mine = tracked.FindAll(t => t.Category == category);
             if (mine.Count < max) return true;
-            Tracked old = mine.Find(t => !t.Pinned && !t.Hostile);
+            Tracked old = mine.Find(t => !t.Pinned && (!t.Hostile || t.ReportedDead));
             if (old == null) return false;
             Untrack(old.Ent, true);
             return true;

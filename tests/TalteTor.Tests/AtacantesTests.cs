@@ -128,5 +128,12 @@ public class CrewTests : Connected
         Assert.False(foes[1].Exists() || foes[2].Exists());
         Assert.Equal("a_c_pig", World.GetNearbyPeds(at, 0.1f).Single().Model.ToString());
         Assert.Empty(World.Blips);
+
+        // Bodies hold no ped slot: a full wave killed makes room for the next.
+        for (int i = 0; i < 4; i++) { c.Cmd("f" + i, "spawn_attackers", "{\"count\":10}"); c.Ok(game, "f" + i); }
+        foreach (Ped p in Others()) p.Health = 0;
+        for (int i = 0; i < 40; i++) c.Event(game, "ped_dead");
+        c.Cmd("n", "spawn_attackers", "{\"count\":3}");
+        Assert.Equal(3.0, c.Ok(game, "n")["count"]);
     }
 }

@@ -141,6 +141,8 @@ public class EfectosTests : Connected
         Assert.Equal(8.0, c.Ok(game, "x")["count"]);
         Assert.Equal(8, cars.Count(v => v.IsDead));
         Assert.False(mine.IsDead);
+        // Within the same second the cap stops the rest, and the answer says so.
+        Assert.Equal("budget", Code("y", "explode_vehicles"));
 
         c.Cmd("b", "break_vehicles");
         Assert.Equal(2.0, c.Ok(game, "b")["count"]);
