@@ -963,7 +963,7 @@ namespace FoxyRDR2
             if (acumulado) acum.SetInt(0);
 
             g.SetInt(valor);
-            return "honor: acumulado " + a + " -> 0, cambio " + valor;
+            return "honor: acumulado " + a + (acumulado ? " -> 0" : " (no se toca)") + ", cambio " + valor;
         }
 
         // Municion de los tipos normales y algo de la que se agota

@@ -74,7 +74,7 @@ namespace FoxyRDR2.Tests
 
             Host.Globals[11170] = 5000;
             Assert.Equal("NO SE HIZO: el honor acumulado leido (5000) no parece honor", g.Orden("honor|normal"));
-            Assert.Equal("honor: acumulado 5000 -> 0, cambio 240", g.Orden("honor|"));
+            Assert.Equal("honor: acumulado 5000 (no se toca), cambio 240", g.Orden("honor|"));
             Assert.Equal(5000, Host.Globals[11170]);
             Assert.Equal(240, Host.Globals[1347633]);
 
