@@ -70,6 +70,8 @@ namespace FranklinTerritoryMod
             if (!File.Exists(path)) return false;
             try
             {
+                // Every line is read before any is applied, so a bad value loads nothing of the file.
+                var apply = new List<Action>();
                 foreach (string line in File.ReadAllLines(path))
                 {
                     int eq = line.IndexOf('=');
@@ -77,33 +79,44 @@ namespace FranklinTerritoryMod
                     string value = line.Substring(eq + 1).Trim();
                     switch (line.Substring(0, eq).Trim())
                     {
-                        case "CrewLost": _recruitment.RestoreCrewLost(int.Parse(value, Invariant)); break;
-                        case "ConquestComplete": _rewards.ConquestComplete = bool.Parse(value); break;
-                        case "Territory": ApplyTerritory(value.Split(';')); break;
+                        case "CrewLost": int crewLost = int.Parse(value, Invariant); apply.Add(() => _recruitment.RestoreCrewLost(crewLost)); break;
+                        case "ConquestComplete": bool complete = bool.Parse(value); apply.Add(() => _rewards.ConquestComplete = complete); break;
+                        case "Territory": apply.Add(ApplyTerritory(value.Split(';'))); break;
                     }
                 }
+                apply.ForEach(a => a());
                 return true;
             }
-            catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException || e is IOException)
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException || e is IOException || e is OverflowException)
             {
                 return false;
             }
         }
 
-        private void ApplyTerritory(string[] f)
+        /// <summary>Reads a Territory line whole; the returned action applies it.</summary>
+        private Action ApplyTerritory(string[] f)
         {
             TerritoryState s = _territories.GetState(f[0]);
             // Ids that are no longer on the map are skipped.
-            if (s == null) return;
-            s.OwnerFactionId = f[1];
-            s.Status = (TerritoryStatus)Enum.Parse(typeof(TerritoryStatus), f[2]);
-            s.Campaign = (CampaignStage)Enum.Parse(typeof(CampaignStage), f[3]);
-            s.CampaignStageStarted = ParseDate(f[4]) ?? default(DateTime);
-            s.CurrentStageEncounterCleared = bool.Parse(f[5]);
-            s.Paused = bool.Parse(f[6]);
-            s.PausedStageElapsedHours = double.Parse(f[7], Invariant);
-            s.PausedEncounterWasCleared = bool.Parse(f[8]);
-            s.NextCounterattackEligible = ParseDate(f[9]);
+            if (s == null) return () => { };
+            var status = (TerritoryStatus)Enum.Parse(typeof(TerritoryStatus), f[2]);
+            var campaign = (CampaignStage)Enum.Parse(typeof(CampaignStage), f[3]);
+            DateTime started = ParseDate(f[4]) ?? default(DateTime);
+            bool cleared = bool.Parse(f[5]), paused = bool.Parse(f[6]), pausedCleared = bool.Parse(f[8]);
+            double pausedHours = double.Parse(f[7], Invariant);
+            DateTime? nextCounterattack = ParseDate(f[9]);
+            return () =>
+            {
+                s.OwnerFactionId = f[1];
+                s.Status = status;
+                s.Campaign = campaign;
+                s.CampaignStageStarted = started;
+                s.CurrentStageEncounterCleared = cleared;
+                s.Paused = paused;
+                s.PausedStageElapsedHours = pausedHours;
+                s.PausedEncounterWasCleared = pausedCleared;
+                s.NextCounterattackEligible = nextCounterattack;
+            };
         }
 
         private static string FormatDate(DateTime d) => d.ToString("o", Invariant);

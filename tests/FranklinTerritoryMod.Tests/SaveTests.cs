@@ -58,11 +58,17 @@ namespace FranklinTerritoryMod.Tests
         public void AnUnreadableSaveLoadsNothingAndGivesNoFirstRunNotice()
         {
             File.WriteAllText(SaveManager.Location, "CrewLost=2\nTerritory=village_stone_bloods;franklin\n");
+            // A number too big for its field in the override is as unreadable as a word.
+            File.WriteAllText("scripts/FranklinTerritoryMod.override.save", "CrewLost=99999999999\n");
             Output.Clear();
             Start();
             Type("F6");
             Assert.DoesNotContain("progress will be kept", Said);
             Assert.Contains("notify: Franklin Territories: 0 controlled, 0 contested, 14 enemy, 14 total.", Output);
+            // Nothing read before the bad value is kept.
+            Quit();
+            Assert.Contains("CrewLost=0", SaveLines);
+            Assert.Contains("Territory=village_stone_bloods;village_stone_bloods;Enemy;", string.Join("\n", SaveLines));
         }
 
         [Fact]
