@@ -6,7 +6,7 @@ using GTA.Native;
 
 namespace TalteTor
 {
-    public sealed class FireworksEffect : TimedEffect
+    public sealed class FireworksEffect : OutdoorEffect
     {
         private const string Asset = "scr_indep_fireworks";
         private static readonly string[] Bursts = {
@@ -23,19 +23,8 @@ namespace TalteTor
             perSecond = FoxyJson.Float(p, "perSecond", 2.0f, 0.5f, 4.0f);
         }
 
-        protected override int Begin(FoxyMod mod)
+        protected override int Start(FoxyMod mod, Ped player)
         {
-            Ped player = mod.Player();
-            if (player == null)
-            {
-                mod.Fail(Req, "player_unavailable", "Jugador no disponible");
-                return -1;
-            }
-            if (mod.InInterior(player))
-            {
-                mod.Fail(Req, "interior", "El jugador esta en un interior");
-                return -1;
-            }
             // Set only on the first call, so the 2000 ms wait counts from the first request rather
             // than restarting each time Begin is retried.
             if (requestedAt == -1) requestedAt = Environment.TickCount;
