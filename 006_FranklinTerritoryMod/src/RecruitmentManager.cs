@@ -765,7 +765,7 @@ namespace FranklinTerritoryMod
                 // Formation offsets behind the player: two columns either side,
                 // each rank a few steps further back.
                 Vector3 slot = new Vector3((i % 2 == 0 ? -2f : 2f), -3f - (i / 2) * 1.5f, 0f);
-                Vector3 target = World.GetSafeCoordForPed(player.Position + slot, false);
+                Vector3 target = World.GetSafeCoordForPed(player.Position + player.RightVector * slot.X + player.ForwardVector * slot.Y, false);
                 if (target == Vector3.Zero) continue;
                 r.Ped.Position = target;
                 r.Ped.Task.ClearAll();
