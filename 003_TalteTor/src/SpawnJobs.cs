@@ -622,7 +622,7 @@ namespace TalteTor
                 return true;
             }
             // se espera un poco antes de medir
-            if (Game.GameTime - spawnedAt < 30)
+            if (Game.GameTime >= spawnedAt && Game.GameTime - spawnedAt < 30)
                 return false;
             // Measuring stops after 600 ms. It also stops at once if game time now reads lower
             // than at spawn, so a reset clock cannot keep the job waiting.
