@@ -8,6 +8,7 @@ using System.Collections.Generic;
 public class Shrapnel : Script
 {
     bool hasWeapon = false;
+    Random random = new Random();
     public Shrapnel()
     {
         Tick += new EventHandler(ShrapnelTick);
@@ -34,7 +35,7 @@ public class Shrapnel : Script
                 // Random.Next's upper bound is exclusive, so damage ranges from min to max−1, and
                 // Next throws if min is greater than max. Each bullet aims from the origin toward
                 // the origin minus a random unit vector.
-                World.ShootBullet(Setup.projPOS, Setup.projPOS - Vector3.RandomXYZ(), null, (WeaponHash)Setup.bulletType, new Random().Next(Setup.shrapnelDamageMin, Setup.shrapnelDamageMax), Setup.shrapnelSpeed);
+                World.ShootBullet(Setup.projPOS, Setup.projPOS - Vector3.RandomXYZ(), null, (WeaponHash)Setup.bulletType, random.Next(Setup.shrapnelDamageMin, Setup.shrapnelDamageMax), Setup.shrapnelSpeed);
             }
         }
 
