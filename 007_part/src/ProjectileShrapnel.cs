@@ -22,8 +22,8 @@ public class ProjectileShrapnel : Script
         // below runs around whichever type matched most recently.
         foreach (Setup.ProjectileWeapons WEAPON in System.Enum.GetValues(typeof(Setup.ProjectileWeapons)))
         {
-            bool LOS = Function.Call<bool>(Hash.IS_PROJECTILE_TYPE_WITHIN_DISTANCE, Game.Player.Character.Position.X, Game.Player.Character.Position.Y, Game.Player.Character.Position.Z, WEAPON, 150F, true);
-            if (LOS)
+            bool inRange = Function.Call<bool>(Hash.IS_PROJECTILE_TYPE_WITHIN_DISTANCE, Game.Player.Character.Position.X, Game.Player.Character.Position.Y, Game.Player.Character.Position.Z, WEAPON, 150F, true);
+            if (inRange)
             {
                 OutputArgument Position = new OutputArgument();
                 OutputArgument Handle = new OutputArgument();
