@@ -941,7 +941,7 @@ namespace FoxyRDR2
         {
             // "min" gives -240 and "normal" gives 0. Any other word, empty included, gives 240.
             int valor = cual == "min" ? -240 : cual == "normal" ? 0 : 240;
-            Global g = Game.GetGlobalPtr(1347633);
+            Global g = Game.GetGlobalPtr(GlobalHonor);
             int leido = g.GetInt();
             Anotar("honor: leido " + leido + " (version del juego " + Game.Version + ")");
             // El valor leido tiene que parecer honor
