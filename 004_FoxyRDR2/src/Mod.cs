@@ -873,17 +873,14 @@ namespace FoxyRDR2
             bool encajan = false;
             try
             {
-                Global ge = Game.GetGlobalPtr(GlobalPed);
-                int ge2 = ge.GetInt();
-                Global ga = Game.GetGlobalPtr(GlobalModeloA);
-                int ga2 = ga.GetInt();
-                Global gb = Game.GetGlobalPtr(GlobalModeloB);
-                int gb2 = gb.GetInt();
+                int pedGlobal = Game.GetGlobalPtr(GlobalPed).GetInt();
+                int modeloGlobalA = Game.GetGlobalPtr(GlobalModeloA).GetInt();
+                int modeloGlobalB = Game.GetGlobalPtr(GlobalModeloB).GetInt();
                 int modelo = antes != null ? (int)Native.ENTITY.GET_ENTITY_MODEL(antes.Handle) : 0;
                 // The three globals are rewritten only if all three matched the player's handle
                 // and model before the change. If the read throws, they are left alone.
-                encajan = antes != null && ge2 == antes.Handle && ga2 == modelo && gb2 == modelo;
-                Anotar("modelo: variables ped=" + ge2 + " a=" + ga2 + " b=" + gb2
+                encajan = antes != null && pedGlobal == antes.Handle && modeloGlobalA == modelo && modeloGlobalB == modelo;
+                Anotar("modelo: variables ped=" + pedGlobal + " a=" + modeloGlobalA + " b=" + modeloGlobalB
                     + " / jugador=" + (antes != null ? antes.Handle : 0) + " modelo=" + modelo
                     + (encajan ? " (coinciden)" : " (NO coinciden: no se tocan)"));
             }
@@ -900,12 +897,9 @@ namespace FoxyRDR2
             {
                 try
                 {
-                    Global ge3 = Game.GetGlobalPtr(GlobalPed);
-                    ge3.SetInt(despues.Handle);
-                    Global ga3 = Game.GetGlobalPtr(GlobalModeloA);
-                    ga3.SetInt((int)hash);
-                    Global gb3 = Game.GetGlobalPtr(GlobalModeloB);
-                    gb3.SetInt((int)hash);
+                    Game.GetGlobalPtr(GlobalPed).SetInt(despues.Handle);
+                    Game.GetGlobalPtr(GlobalModeloA).SetInt((int)hash);
+                    Game.GetGlobalPtr(GlobalModeloB).SetInt((int)hash);
                 }
                 catch (Exception x) { Anotar("modelo: no pude escribir las variables (" + x.Message + ")"); }
             }
