@@ -629,7 +629,7 @@ namespace FoxyRDR2
                     p = Crear((PedHash)1507038616u, Alrededor(yo, 9f), true, nombre);
                     Vida(p, 400);
                     Dar(p, (eWeapon)2055893578u, 1);   // lazo
-                    try { p.Weapons.Select((uint)2055893578u, true); } catch { }
+                    try { p.Weapons.Select(2055893578u, true); } catch { }
                     try
                     {
                         Native.TASK.TASK_LASSO_PED(p.Handle, yo.Handle);
