@@ -731,11 +731,11 @@ namespace FoxyRDR2
             // finds it. EsVehiculo is false, so it counts toward MaxPeds and can be removed early
             // when that limit is reached.
             creados.Add(new Creado { Target = ufo, Fin = Environment.TickCount + 45000, EsVehiculo = false });
-            int h2 = ufo.Handle;
+            int h = ufo.Handle;
             try
             {
-                Native.ENTITY.SET_ENTITY_DYNAMIC(h2, true);
-                Native.ENTITY.SET_ENTITY_HAS_GRAVITY(h2, false);
+                Native.ENTITY.SET_ENTITY_DYNAMIC(h, true);
+                Native.ENTITY.SET_ENTITY_HAS_GRAVITY(h, false);
             }
             catch { }
 
@@ -745,11 +745,11 @@ namespace FoxyRDR2
             int rayo = Environment.TickCount + 4000;
             Poner("ufo", 30, () =>
             {
-                if (!Native.ENTITY.DOES_ENTITY_EXIST(h2)) return;
+                if (!Native.ENTITY.DOES_ENTITY_EXIST(h)) return;
 
                 // 5 degrees per frame.
                 giro = (giro + 5f) % 360f;
-                Native.ENTITY.SET_ENTITY_ROTATION(h2, 0f, 0f, giro, 2, false);
+                Native.ENTITY.SET_ENTITY_ROTATION(h, 0f, 0f, giro, 2, false);
 
                 int t = Environment.TickCount;
                 Ped p = Yo();
@@ -763,13 +763,13 @@ namespace FoxyRDR2
                     mover = t + 500;
                     Vector3 destino = p.Position + new Vector3(
                         (float)(azar.NextDouble() * 16 - 8), (float)(azar.NextDouble() * 16 - 8), 11f);
-                    Vector3 cam = destino - ufo.Position;
-                    float dist = (float)Math.Sqrt(cam.X * cam.X + cam.Y * cam.Y + cam.Z * cam.Z);
+                    Vector3 camino = destino - ufo.Position;
+                    float dist = (float)Math.Sqrt(camino.X * camino.X + camino.Y * camino.Y + camino.Z * camino.Z);
                     // Speed equals distance, capped at 14 m/s. Example: 5 m away gives 5 m/s, 30 m
                     // away gives 14 m/s.
                     float v = Math.Min(14f, dist);   // se va rezagado si el jugador corre
                     if (dist > 0.1f)
-                        Native.ENTITY.SET_ENTITY_VELOCITY(h2, cam.X / dist * v, cam.Y / dist * v, cam.Z / dist * v);
+                        Native.ENTITY.SET_ENTITY_VELOCITY(h, camino.X / dist * v, camino.Y / dist * v, camino.Z / dist * v);
                 }
 
                 // Un rayo cerca del jugador cada 4 s
@@ -784,7 +784,7 @@ namespace FoxyRDR2
             {
                 try
                 {
-                    if (!Native.ENTITY.DOES_ENTITY_EXIST(h2)) return;
+                    if (!Native.ENTITY.DOES_ENTITY_EXIST(h)) return;
                     Vector3 x = ufo.Position;
                     Native.FIRE.ADD_EXPLOSION(x.X, x.Y, x.Z, 27, 1.0f, true, false, 1.0f);
                     ufo.Delete();
