@@ -1812,8 +1812,8 @@ namespace FoxyRDR2
                 intentos++;
                 if (intentos == 1) Owner.Anotar("fuego: no prendio en el cuerpo; fuego en el suelo");
 
-                Vector3 piees = p.Position;
-                try { Native.FIRE.START_SCRIPT_FIRE(piees.X, piees.Y, piees.Z - 0.9f, 5, 1f, false, "", 1f, 0); }
+                Vector3 pies = p.Position;
+                try { Native.FIRE.START_SCRIPT_FIRE(pies.X, pies.Y, pies.Z - 0.9f, 5, 1f, false, "", 1f, 0); }
                 catch (Exception x) { Owner.Anotar("fuego suelo: " + x.Message); }
 
                 try { Prender(p.Handle); } catch { }
