@@ -946,18 +946,18 @@ namespace FoxyRDR2
             int a = acum.GetInt();
             // The second value is reset only when it lies within -2000..2000. "normal" refuses to
             // go on if it does not.
-            bool acumulado = a >= -2000 && a <= 2000;
-            Anotar("honor: acumulado leido " + a + (acumulado ? "" : " (raro: no se toca)"));
+            bool acumuladoRazonable = a >= -2000 && a <= 2000;
+            Anotar("honor: acumulado leido " + a + (acumuladoRazonable ? "" : " (raro: no se toca)"));
             if (cual == "normal")
             {
-                if (!acumulado) throw new Fallo("el honor acumulado leido (" + a + ") no parece honor");
+                if (!acumuladoRazonable) throw new Fallo("el honor acumulado leido (" + a + ") no parece honor");
                 // "normal" ends up writing 1, not 0.
                 valor = 1;
             }
-            if (acumulado) acum.SetInt(0);
+            if (acumuladoRazonable) acum.SetInt(0);
 
             g.SetInt(valor);
-            return "honor: acumulado " + a + (acumulado ? " -> 0" : " (no se toca)") + ", cambio " + valor;
+            return "honor: acumulado " + a + (acumuladoRazonable ? " -> 0" : " (no se toca)") + ", cambio " + valor;
         }
 
         // Municion de los tipos normales y algo de la que se agota
