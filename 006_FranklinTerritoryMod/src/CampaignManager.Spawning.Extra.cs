@@ -31,7 +31,7 @@ namespace FranklinTerritoryMod
             // Retry while fewer than min(3, target) landed and none has fallen yet; once one is
             // down the short wave stands.
             bool partialFullAlert = spawnCount > 0
-                && spawnCount < Math.Min(3, targetCount)
+                && spawnCount < Math.Min(MinWaveSize, targetCount)
                 && _activeEncounterPeds.TryGetValue(def.Id, out peds)
                 && peds.Count == spawnCount
                 && peds.All(ep => !IsDown(ep.Ped));

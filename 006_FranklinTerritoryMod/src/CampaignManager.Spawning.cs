@@ -183,7 +183,7 @@ namespace FranklinTerritoryMod
 
                 // The ground probe starts 4 units above street height so a nearby upper deck is
                 // not found first.
-                float exactGround = World.GetGroundHeight(new Vector3(onRoad.X, onRoad.Y, streetZ + 4f));
+                float exactGround = World.GetGroundHeight(new Vector3(onRoad.X, onRoad.Y, streetZ + GroundProbeLift));
                 if (exactGround == 0f || Math.Abs(exactGround - streetZ) > GroundLevelTolerance)
                 {
                     continue; // bridge, roof, parking deck, isolated grade, or another neighborhood level.
@@ -209,7 +209,7 @@ namespace FranklinTerritoryMod
                 {
                     continue;
                 }
-                float exactGround = World.GetGroundHeight(new Vector3(road.X, road.Y, road.Z + 4f));
+                float exactGround = World.GetGroundHeight(new Vector3(road.X, road.Y, road.Z + GroundProbeLift));
                 // When no ground is found the street node's own height is used.
                 Vector3 onGround = new Vector3(road.X, road.Y, exactGround == 0f ? road.Z : exactGround);
                 if (HasCoverOverhead(onGround))
@@ -250,7 +250,7 @@ namespace FranklinTerritoryMod
                 {
                     continue;
                 }
-                float exactGround = World.GetGroundHeight(new Vector3(onRoad.X, onRoad.Y, onRoad.Z + 4f));
+                float exactGround = World.GetGroundHeight(new Vector3(onRoad.X, onRoad.Y, onRoad.Z + GroundProbeLift));
                 Vector3 real = new Vector3(onRoad.X, onRoad.Y, exactGround == 0f ? onRoad.Z : exactGround);
                 if (HasCoverOverhead(real)) continue; // tunnel/overpass deck or another level.
                 samples.Add(real.Z);

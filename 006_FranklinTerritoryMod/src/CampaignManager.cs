@@ -80,7 +80,8 @@ namespace FranklinTerritoryMod
         private const float GroundLevelSpawnRadius = 11f;
         private const float CorpseSweepRadius = 120f;
         /// <summary>
-        /// Note: this constant is not read; the minimum-wave checks use a literal 3 instead.
+        /// A wave that lands fewer defenders than this (or than its planned size, if smaller) is
+        /// short-handed: it is retried, and a shortage of ped slots is reported.
         /// </summary>
         private const int MinWaveSize = 3;
         /// <summary>
@@ -473,7 +474,7 @@ namespace FranklinTerritoryMod
 
             // Suppress while any active encounter is recent (< 2 minutes since first spawn).
             bool recent = _encounterStartedReal.Values.Any(
-                started => (DateTime.Now - started).TotalSeconds < 120);
+                started => (DateTime.Now - started).TotalSeconds < FranklinModSettings.PoliceSuppressionSeconds);
             if (recent)
             {
                 // Wanted level is forced to zero every frame during the window, not just once.
@@ -665,7 +666,7 @@ namespace FranklinTerritoryMod
                     : "~o~No room to land defenders in " + def.Name + " right now~s~ -- trying again shortly.");
                 return;
             }
-            if (spawnedPeds.Count < Math.Min(3, defenderCount) && outOfSlots > 0)
+            if (spawnedPeds.Count < Math.Min(MinWaveSize, defenderCount) && outOfSlots > 0)
             {
                 UI.Notify("~o~" + def.Name + ": only " + spawnedPeds.Count + " of " + defenderCount
                     + " defenders could spawn~s~ -- the game is short on ped slots.");
