@@ -30,12 +30,12 @@ namespace FranklinTerritoryMod
             List<EncounterPed> peds;
             // Retry while fewer than min(3, target) landed and none has fallen yet; once one is
             // down the short wave stands.
-            bool partialFullAlert = spawnCount > 0
+            bool partialWave = spawnCount > 0
                 && spawnCount < Math.Min(MinWaveSize, targetCount)
                 && _activeEncounterPeds.TryGetValue(def.Id, out peds)
                 && peds.Count == spawnCount
                 && peds.All(ep => !IsDown(ep.Ped));
-            if (!zeroSpawn && !partialFullAlert)
+            if (!zeroSpawn && !partialWave)
             {
                 return;
             }

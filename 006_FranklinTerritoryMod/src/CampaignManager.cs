@@ -522,17 +522,17 @@ namespace FranklinTerritoryMod
 
             // Cleared once the wave spawned with living members and is now fully down.
             int spawned;
-            int spawn = _encounterSpawnCount.TryGetValue(def.Id, out spawned) ? spawned : 0;
-            // Requiring spawn > 0 stops an unstaffed or deferred wave, whose list is empty, from
+            int spawnCount = _encounterSpawnCount.TryGetValue(def.Id, out spawned) ? spawned : 0;
+            // Requiring spawnCount > 0 stops an unstaffed or deferred wave, whose list is empty, from
             // counting as cleared.
             bool allDown = !state.CurrentStageEncounterCleared
-                && spawn > 0
+                && spawnCount > 0
                 && (list.Count == 0 || list.All(ep => IsDown(ep.Ped)));
             if (allDown)
             {
                 state.CurrentStageEncounterCleared = true;
                 if (EncounterCleared != null)
-                    EncounterCleared(def, StageIndexOf(state.Campaign), spawn);
+                    EncounterCleared(def, StageIndexOf(state.Campaign), spawnCount);
                 // Bodies are kept for 25 seconds after clearing, then deleted by
                 // ProcessCorpseCleanup.
                 _corpseCleanupAt[def.Id] = DateTime.Now.AddSeconds(CorpseCleanupDelaySeconds);
