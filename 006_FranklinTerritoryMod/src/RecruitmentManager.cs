@@ -202,13 +202,13 @@ namespace FranklinTerritoryMod
         {
             // Offsets are taken from the vehicle when the player is driving, so recruits appear
             // around the car rather than inside its footprint.
-            Entity vehicle = player.CurrentVehicle != null && player.CurrentVehicle.Exists() ? (Entity)player.CurrentVehicle : player;
-            Vector3 fwd = vehicle.ForwardVector, right = vehicle.RightVector;
+            Entity reference = player.CurrentVehicle != null && player.CurrentVehicle.Exists() ? (Entity)player.CurrentVehicle : player;
+            Vector3 fwd = reference.ForwardVector, right = reference.RightVector;
             Vector3[] offsets =
             {
-                vehicle.Position + fwd * 3f, vehicle.Position + right * 3f,
-                vehicle.Position - right * 3f, vehicle.Position - fwd * 3f,
-                vehicle.Position + fwd * 6f
+                reference.Position + fwd * 3f, reference.Position + right * 3f,
+                reference.Position - right * 3f, reference.Position - fwd * 3f,
+                reference.Position + fwd * 6f
             };
             // Tries each offset in order and returns the first successful spawn. If every offset
             // fails, it falls back to the nearest safe ped coordinate. A zero vector from that
@@ -927,14 +927,14 @@ namespace FranklinTerritoryMod
                 return false;
             }
 
-            int recruited = 0;
+            int assigned = 0;
             foreach (Recruit r in _recruits)
             {
                 if (r.Ped == null || !r.Ped.Exists() || r.Ped.IsDead) continue;
                 r.PersonalVehicle = truck;
                 ClearEntryAttempt(r);
                 r.VehicleFollowTasked = false;
-                recruited++;
+                assigned++;
             }
 
             // Other crew vehicles are retired only when they hold no living ped. Occupied ones
@@ -951,7 +951,7 @@ namespace FranklinTerritoryMod
                 r.PersonalVehicle = truck;
             }
 
-            message = $"~g~Crew vehicle dropped~s~ nearby ({recruited} assigned). It's marked on your map.";
+            message = $"~g~Crew vehicle dropped~s~ nearby ({assigned} assigned). It's marked on your map.";
             return true;
         }
 
