@@ -163,7 +163,7 @@ namespace FranklinTerritoryMod
             Function.Call((Hash)3327951495314425415, ped.Handle, crewGroup, true);
 
             Blip blip = ped.AddBlip();
-            blip.Color = (BlipColor)43;
+            blip.Color = TerritoryOverlay.FranklinBlipColor;
             blip.Scale = 0.8f;
             blip.IsShortRange = true;
             blip.Name = $"Franklin's Crew ({cls})";
@@ -899,7 +899,7 @@ namespace FranklinTerritoryMod
             CustomizeCrewVehicle(drop);
             PrepareForBoarding(drop);
             Blip dropBlip = drop.AddBlip();
-            dropBlip.Sprite = (BlipSprite)225; dropBlip.Color = (BlipColor)43;
+            dropBlip.Sprite = (BlipSprite)225; dropBlip.Color = TerritoryOverlay.FranklinBlipColor;
             dropBlip.Scale = 0.8f;
             dropBlip.Name = "Crew Vehicle";
             _crewVehicles.Add(drop);

@@ -66,7 +66,7 @@ namespace FranklinTerritoryMod
         readonly UIText[] _hudActiveLines = new UIText[MaxActiveLines];
 
         // Native blip color indices used for faction colors.
-        const BlipColor FranklinBlipColor = (BlipColor)43;
+        internal const BlipColor FranklinBlipColor = (BlipColor)43;
         const BlipColor LightGreyBlipColor = (BlipColor)62;
         const BlipColor DarkGreyBlipColor = (BlipColor)40;
         const BlipColor DarkRedBlipColor = (BlipColor)76;
