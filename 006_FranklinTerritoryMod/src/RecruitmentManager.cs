@@ -145,7 +145,7 @@ namespace FranklinTerritoryMod
             ped.RelationshipGroup = player.RelationshipGroup;
             ped.CanBeDraggedOutOfVehicle = false;
             ped.IsPersistent = true;
-            Function.Call((Hash)6604407477447426083, ped.Handle, true);
+            Function.Call(Hash.SET_PED_DIES_WHEN_INJURED, ped.Handle, true);
             Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, ped.Handle, 46, true);
             Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, ped.Handle, 5, true);
             Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, ped.Handle, 0, true);
