@@ -66,7 +66,7 @@ namespace FranklinTerritoryMod
 
             // Play a frontend chime, then post the tweet to the feed.
             Function.Call(Hash.PLAY_SOUND_FRONTEND,
-                ((InputArgument)(-1)), "Menu_Accept", "HUD_FRONTEND_DEFAULT_SOUNDSET", true);
+                -1, "Menu_Accept", "HUD_FRONTEND_DEFAULT_SOUNDSET", true);
             UI.Notify("~b~~h~" + handle + "~h~~s~~n~~w~" + body);
         }
 
