@@ -215,7 +215,7 @@ namespace TalteTor
                     using (var wo = new OutputArgument())
                     {
                         if (!Function.Call<bool>(Hash.GET_WATER_HEIGHT_NO_WAVES,
-                            (float)x, (float)y, p.Z + 5f, wo))
+                            x, y, p.Z + 5f, wo))
                         {
                             continue;
                         }
@@ -373,7 +373,7 @@ namespace TalteTor
                             // heading. It is grounded only if the old one was doing 4 m/s or less,
                             // so a moving swap keeps its height.
                             Function.Call(Hash.SET_ENTITY_COORDS, created.Handle,
-                                (float)pos.X, (float)pos.Y, (float)(pos.Z + 0.3f), false, false, false, false);
+                                pos.X, pos.Y, pos.Z + 0.3f, false, false, false, false);
                             created.Heading = head;
                             if (!curMoving)
                                 created.PlaceOnGround();
@@ -570,7 +570,7 @@ namespace TalteTor
                 using (var wa = new OutputArgument())
                 {
                     onWater = !inAir && v.IsInWater && Function.Call<bool>(Hash.GET_WATER_HEIGHT_NO_WAVES,
-                        (float)at.X, (float)at.Y, at.Z + 5f, wa);
+                        at.X, at.Y, at.Z + 5f, wa);
                     if (onWater)
                     {
                         waterZ = wa.GetResult<float>();
@@ -756,7 +756,7 @@ namespace TalteTor
             foreach (float px in xs)
                 foreach (float py in ys)
                     Function.Call(Hash.SET_VEHICLE_DAMAGE, vh,
-                        (float)px, (float)py, (float)(bmax.Z * 0.5f),
+                        px, py, bmax.Z * 0.5f,
                         400f, 1.2f, true);
             Function.Call(Hash.SET_VEHICLE_BODY_HEALTH, vh, 50f);
             Function.Call(Hash.SET_VEHICLE_ENGINE_HEALTH, vh, 1f);
