@@ -93,17 +93,17 @@ namespace TalteTor
                 }
                 if (!mod.MakeRoom("vehicle")) { mod.Fail(Req, "budget",
                     "Limite de vehiculos alcanzado"); Cancel(mod); return true; }
-                Vehicle bike = World.CreateVehicle(carLoader.Model,
+                Vehicle car = World.CreateVehicle(carLoader.Model,
                     ped.Position + new Vector3(0, 0, 0.5f), ped.Heading);
                 carLoader.Release();
-                if (bike == null) { mod.Fail(Req, "spawn_failed", "El juego no creo el coche");
+                if (car == null) { mod.Fail(Req, "spawn_failed", "El juego no creo el coche");
                     Cancel(mod); return true; }
                 // The handed-out car is kept for 5 minutes, apart from the truck's lifetime.
-                mod.Track(bike, "vehicle", null, Req.Id, 5 * 60000, false);
-                bike.PlaceOnGround();
-                if (plate.Length > 0) bike.Mods.LicensePlate = plate;
-                ped.SetIntoVehicle(bike, VehicleSeat.Driver);
-                Function.Call(Hash.SET_VEHICLE_ENGINE_ON, bike.Handle, true, true, false);
+                mod.Track(car, "vehicle", null, Req.Id, 5 * 60000, false);
+                car.PlaceOnGround();
+                if (plate.Length > 0) car.Mods.LicensePlate = plate;
+                ped.SetIntoVehicle(car, VehicleSeat.Driver);
+                Function.Call(Hash.SET_VEHICLE_ENGINE_ON, car.Handle, true, true, false);
                 needCar = false;
                 return false;
             }
@@ -140,11 +140,11 @@ namespace TalteTor
             Vector3 tmin, tmax;
             FoxyMod.ModelBox(truckLoader.Model, out tmin, out tmax);
             // Spawn ahead of the target's nose, with a wider gap for a player on foot.
-            float gapAbove = vetoed ? 4f : 1f;
+            float gap = vetoed ? 4f : 1f;
             // Distance between centres is the target's front extent, then the gap, then half the
             // truck's length. Example: front 2.3 m, gap 1 m and an 8 m truck give 2.3 + 1 + 4 =
             // 7.3 m.
-            float d = bmax.Y + gapAbove + (tmax.Y - tmin.Y) * 0.5f;
+            float d = bmax.Y + gap + (tmax.Y - tmin.Y) * 0.5f;
             Vector3 spawnAt = target.Position + fwd * d;
             // The truck faces back at the target; its velocity below runs along -fwd at the same
             // speed.
@@ -181,10 +181,10 @@ namespace TalteTor
             res["kmh"] = (int)Math.Round(speedMs * 3.6f);
             res["inAir"] = inAir;
             res["onFoot"] = vetoed;
-            string en = "";
-            try { en = Game.GetLocalizedString(truck.DisplayName); } catch { }
+            string localized = "";
+            try { localized = Game.GetLocalizedString(truck.DisplayName); } catch { }
             // The model name stands in when the localized name is empty or the literal "NULL".
-            res["name"] = FoxyText.Clean(string.IsNullOrEmpty(en) || en == "NULL" ? truckName : en,
+            res["name"] = FoxyText.Clean(string.IsNullOrEmpty(localized) || localized == "NULL" ? truckName : localized,
                 24) + " a " + res["kmh"] + " km/h";
             mod.Reply(this, res);
             return true;
@@ -320,11 +320,11 @@ namespace TalteTor
                 }
                 // Explodes when within 1.8 m of the ground after 0.5 s, or after 0.9 s when it has
                 // hit something while falling slower than 4 m/s.
-                bool dead = age > 500 && Function.Call<float>(Hash.GET_ENTITY_HEIGHT_ABOVE_GROUND,
+                bool landed = age > 500 && Function.Call<float>(Hash.GET_ENTITY_HEIGHT_ABOVE_GROUND,
                     v.Handle) < 1.8f;
-                bool dying = age > 900 && v.Velocity.Z > -4f
+                bool crashed = age > 900 && v.Velocity.Z > -4f
                     && Function.Call<bool>(Hash.HAS_ENTITY_COLLIDED_WITH_ANYTHING, v.Handle);
-                if (!dead && !dying) continue;
+                if (!landed && !crashed) continue;
                 // With no explosion allowed now, the vehicle stays watched and is tried again on a
                 // later step, up to the 12 s limit.
                 if (!mod.TryExplosion()) continue;
@@ -347,8 +347,8 @@ namespace TalteTor
             // With a ramp game running, interiors do not matter.
             KothGame koth = mod.Koth.Active ? mod.Koth : mod.MegaRamp.Active && mod.MegaRamp.Ramp.Active
                 ? mod.MegaRamp.Ramp : null;
-            bool atking = koth != null;
-            if (!atking && mod.InInterior(ped)) { if (!Replied) mod.Fail(Req, "interior",
+            bool inRampGame = koth != null;
+            if (!inRampGame && mod.InInterior(ped)) { if (!Replied) mod.Fail(Req, "interior",
                 "El jugador esta en un interior"); Cancel(mod); return true; }
             bool waiting = false;
             foreach (ModelLoader l in loaders.Values)
@@ -385,7 +385,7 @@ namespace TalteTor
             float spacing = 0f;
             // Without a ramp game spacing stays 0, so every vehicle in the wave gets the same
             // offset.
-            float along = atking ? koth.LaneOf(pos, wide, out spacing) : 0.5f;
+            float along = inRampGame ? koth.LaneOf(pos, wide, out spacing) : 0.5f;
             // Keep the whole group within the lane.
             float half = (n - 1) * 0.5f * spacing;
             // half is half the group's span as a lane fraction; along is clamped to [half, 1 -
@@ -407,7 +407,7 @@ namespace TalteTor
                 offset = Math.Max(0f, Math.Min(1f, offset));
                 // Extra distance back is 0 to 4 m plus 6 m per slot, so 0 to 16 m.
                 float back = slot * 6f + (float)rnd.NextDouble() * 4f;
-                bool ok = atking && koth.UphillSpot(pos,
+                bool ok = inRampGame && koth.UphillSpot(pos,
                     45f + back, offset, out at, out dir, out heading, out flat);
                 if (!ok)
                 {
@@ -464,7 +464,7 @@ namespace TalteTor
                 var res = new Dictionary<string, object>();
                 // Reports the count requested, not the number made.
                 res["count"] = names.Count;
-                res["koth"] = atking;
+                res["koth"] = inRampGame;
                 string about = dropM > 0 ? " del cielo" : " por la rampa";
                 res["name"] = FoxyText.Clean(names.Count == 1 ? first + about
                     : names.Count + " vehículos" + about, 30);
