@@ -86,12 +86,12 @@ namespace TalteTor
             Vector3 mn = new Vector3(), mx;
             FoxyMod.ModelBox(loader.Model, out mn, out mx);
             // This is true when the model is longer in Y than in X. Only the KoTH yaw uses it.
-            bool alongX = (mx.Y - mn.Y) >= (mx.X - mn.X);
+            bool longIsY = (mx.Y - mn.Y) >= (mx.X - mn.X);
             var rnd = FoxyMod.Rnd;
             Vector3 play = FoxyMod.PosOf(p), fwd = p.ForwardVector; fwd.Z = 0;
             if (fwd.Length() < 0.01f) fwd = new Vector3(0, 1, 0);
             fwd.Normalize();
-            Vector3 left = new Vector3(fwd.Y, -fwd.X, 0);
+            Vector3 side = new Vector3(fwd.Y, -fwd.X, 0);
             for (int i = 0; i < count; i++)
             {
                 if (!mod.MakeRoom("prop")) break;                                  // ya llenos: ni se crean
@@ -102,19 +102,19 @@ namespace TalteTor
                 // KoTH: spot cuesta arriba del jugador, con velocidad y yaw del propio spot;
                 // fuera (o sin spots): alrededor del jugador en caida libre
                 Vector3 at, vel;
-                float yaw, dz;
+                float yaw, pitch;
                 // Every 4 logs the spot moves 15 m further uphill, plus up to 6 m of jitter. Logs
                 // 0-3 land at 35-41 m and logs 4-7 at 50-56 m. The rows repeat after 32 logs, and
                 // the furthest is 140-146 m.
                 if (koth && mod.Koth.UphillSpot(play, 35f + (i / 4 % 8) * 15f + (float)rnd.NextDouble() * 6f,
-                        t, out at, out vel, out yaw, out dz))
+                        t, out at, out vel, out yaw, out pitch))
                 {
-                    yaw = yaw - 180f + (alongX ? 90f : 0f);    // +90 pone el largo del modelo en X
+                    yaw = yaw - 180f + (longIsY ? 90f : 0f);    // +90 pone el largo del modelo en X
                 }
                 else
                 {
                     // Logs land 6-20 m ahead of the player and up to 9 m to either side.
-                    at = play + fwd * (6f + (float)rnd.NextDouble() * 14f) + left * (((float)rnd.NextDouble() * 2f - 1f) * 9f);
+                    at = play + fwd * (6f + (float)rnd.NextDouble() * 14f) + side * (((float)rnd.NextDouble() * 2f - 1f) * 9f);
                     vel = new Vector3(0, 0, 0);                // sin velocidad horizontal
                     yaw = (float)rnd.NextDouble() * 360f;
                 }
