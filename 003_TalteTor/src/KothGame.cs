@@ -202,23 +202,23 @@ namespace TalteTor
             List<float> tilts = new List<float>();
             foreach (float t in new[]{ Angle, 90f - Angle, 90f + Angle, 180f - Angle })
             { tilts.Add(t); tilts.Add(-t); }
-            float[] x90 = { 0f, 90f, -90f, 180f };
+            float[] rolls = { 0f, 90f, -90f, 180f };
             float[] yaws = { heading, heading + 90f, heading - 90f, heading + 180f };
             float bestScore = float.MinValue;
             try
             {
                 Vector3 c0 = p.Position;
                 foreach (float tl in tilts)
-                    foreach (float bq in x90)
+                    foreach (float roll in rolls)
                         foreach (float yw in yaws)
                         {
-                            Function.Call(Hash.SET_ENTITY_ROTATION, p.Handle, tl, bq, yw, 2, true);
+                            Function.Call(Hash.SET_ENTITY_ROTATION, p.Handle, tl, roll, yw, 2, true);
                             // Each axis term is at most 1, so the best score is 2. Requiring 1.9
                             // demands both the length and width axes to be nearly aligned.
                             // Candidates: 8 tilts × 4 rolls × 4 yaws = 128.
                             float score = Dot(p.GetOffsetPosition(lenAxis) - c0, want)
                                         + Math.Abs(Dot(p.GetOffsetPosition(wdAxis) - c0, normal));
-                            if (score > bestScore) { bestScore = score; best = new Vector3(tl, bq, yw); }
+                            if (score > bestScore) { bestScore = score; best = new Vector3(tl, roll, yw); }
                         }
             }
             finally { try { if (p.Exists()) p.Delete(); } catch {} }
@@ -984,13 +984,13 @@ namespace TalteTor
             if (Progress > Best) Best = Progress;
 
             // The start pad area is exempt from the sideways fall test.
-            bool pastStart = along < 0f && along > -StartSize - 2f && Math.Abs(lat) <= StartSize * 0.5f + 2f;
-            bool pastHill = Math.Abs(lat) > Width * 0.5f + 3f && !onHill && !pastStart;
+            bool onStart = along < 0f && along > -StartSize - 2f && Math.Abs(lat) <= StartSize * 0.5f + 2f;
+            bool offSide = Math.Abs(lat) > Width * 0.5f + 3f && !onHill && !onStart;
             if (now - graceUntil >= 0)
             {
                 // A fall is more than 4 m under the slope surface, water, or off the side by more
                 // than Width/2 + 3 while 1.5 m under it.
-                if (pos.Z < rampZ - 4f || me.IsInWater || (pastHill && pos.Z < rampZ - 1.5f))
+                if (pos.Z < rampZ - 4f || me.IsInWater || (offSide && pos.Z < rampZ - 1.5f))
                 {
                     Fall(mod, me, me.IsInWater ? "water" : "fall");
                     DrawHud(now);
@@ -1053,11 +1053,11 @@ namespace TalteTor
                 }
             }
 
-            int tint = capturing && !paused ? 40 : 255;
-            int tintA = capturing && !paused ? 220 : 150;
-            int tintB = 40;
+            int red = capturing && !paused ? 40 : 255;
+            int green = capturing && !paused ? 220 : 150;
+            int blue = 40;
             Function.Call(Hash.DRAW_MARKER, 1, hillCenter.X, hillCenter.Y, topZ - 0.2f,
-                0f, 0f, 0f, 0f, 0f, 0f, 10f, 10f, 1.2f, tint, tintA, tintB, 110,
+                0f, 0f, 0f, 0f, 0f, 0f, 10f, 10f, 1.2f, red, green, blue, 110,
                 false, false, 2, false, 0, 0, false);
             DrawHud(now);
             SendState(mod, now);
