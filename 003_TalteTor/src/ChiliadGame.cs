@@ -21,7 +21,7 @@ namespace TalteTor
         static readonly Vector3 FarPos      = new Vector3(486.4f, -3339.7f, 6.1f);
         static readonly Vector3 SummitPos   = new Vector3(501.8f, 5604.5f, 797.9f);
         const float SummitRadius = 10f;
-        Vector3 StartPos = new Vector3(300f, 190f, 104f); // Vinewood Sign
+        Vector3 StartPos = VinewoodPos; // Vinewood Sign
         float StartHeading;
         const int CelebrateMs = 5000;
 
@@ -367,9 +367,9 @@ namespace TalteTor
             }
 
             // The pillar is green while the capture counts down and orange otherwise.
-            int pillarA = capturing && !paused ? 40 : 255, pillarB = capturing && !paused ? 220 : 150;
+            int pillarRed = capturing && !paused ? 40 : 255, pillarGreen = capturing && !paused ? 220 : 150;
             Function.Call(Hash.DRAW_MARKER, 1, SummitPos.X, SummitPos.Y, SummitPos.Z - 2f,
-                0f, 0f, 0f, 0f, 0f, 0f, 20f, 20f, 40f, pillarA, pillarB, 40, 70, false, false, 2, false, 0, 0, false);
+                0f, 0f, 0f, 0f, 0f, 0f, 20f, 20f, 40f, pillarRed, pillarGreen, 40, 70, false, false, 2, false, 0, 0, false);
 
             DrawHud(now);
             SendState(mod, now);
