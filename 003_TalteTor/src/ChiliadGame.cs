@@ -218,7 +218,7 @@ namespace TalteTor
             for (int i = 0; i < 6; i++)
             {
                 // There are six bursts, within ±15 m horizontally and 15–25 m above the summit.
-                Vector3 fp = SummitPos + new Vector3(((float)rnd.NextDouble() * 2f - 1f) * 15f, ((float)rnd.NextDouble() * 2f - 1f) * 15f, 15f + (float)rnd.NextDouble() * SummitRadius);
+                Vector3 fp = SummitPos + new Vector3(((float)rnd.NextDouble() * 2f - 1f) * 15f, ((float)rnd.NextDouble() * 2f - 1f) * 15f, 15f + (float)rnd.NextDouble() * 10f);
                 Function.Call(Hash.ADD_EXPLOSION, fp.X, fp.Y, fp.Z, 38, 0.0f, true, false, 0.0f, true);
             }
             lastSig = "";

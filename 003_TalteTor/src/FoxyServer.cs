@@ -125,7 +125,7 @@ namespace TalteTor
                     // ClientLoop never ran, so its pending slot is released here.
                     Interlocked.Decrement(ref pendingHello);
                     try { client.Close(); } catch {}
-                    Thread.Sleep(MaxQueued);
+                    Thread.Sleep(200);
                 }
             }
         }

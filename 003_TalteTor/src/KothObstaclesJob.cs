@@ -39,7 +39,7 @@ namespace TalteTor
             // to 20 (default 5).
             int added = forRamp ? g.AddObstacles(obs.Models, FoxyJson.Int(Req.Params, "count", 3, 1, 10), RampCap,
                                        pl0 != null ? FoxyMod.PosOf(pl0) : Vector3.Zero, pl0 != null)
-                                : g.AddObstacles(obs.Models, FoxyJson.Int(Req.Params, "count", 5, 1, RampCap));
+                                : g.AddObstacles(obs.Models, FoxyJson.Int(Req.Params, "count", 5, 1, 20));
             obs.Release();
             mod.Reply(this, new Dictionary<string, object> { { "added", added }, { "total", g.ObstacleCount }, { "name", added + " obstáculos en la rampa" } });
             return true;

@@ -59,8 +59,8 @@ namespace TalteTor {
 			Ramp.ClearObstacles();
 			// The goal climbs by goalStep after each win and stops at 5000 m. With goalStep 0 it
 			// never moves. Example: 600 becomes 700.
-			if (goalStep > 0 && goalM < OutOfCarMs) {
-				goalM = Math.Min(OutOfCarMs, goalM + goalStep);
+			if (goalStep > 0 && goalM < 5000) {
+				goalM = Math.Min(5000, goalM + goalStep);
 				mod.FeedLine(Title, "Nueva meta: " + goalM + " m");
 			}
 		}
