@@ -183,19 +183,19 @@ namespace TalteTor
                 // The hello reply is queued before the swap, so it is the first line the new
                 // client receives.
                 own = new BlockingCollection<string>(1000);
-                Dictionary<string, object> hello2 = new Dictionary<string, object>();
-                hello2["type"] = "hello";
-                hello2["ok"] = true;
-                hello2["proto"] = Proto;
-                hello2["mod"] = "TalteTor";
-                hello2["version"] = modVersion;
-                hello2["game"] = GameVersion;
-                hello2["commands"] = new List<string>(commandList);
-                hello2["features"] = new List<string> { "defer", "player_state", "effect_ended" };
-                hello2["statusEveryMs"] = StatusEveryMs;
+                Dictionary<string, object> helloReply = new Dictionary<string, object>();
+                helloReply["type"] = "hello";
+                helloReply["ok"] = true;
+                helloReply["proto"] = Proto;
+                helloReply["mod"] = "TalteTor";
+                helloReply["version"] = modVersion;
+                helloReply["game"] = GameVersion;
+                helloReply["commands"] = new List<string>(commandList);
+                helloReply["features"] = new List<string> { "defer", "player_state", "effect_ended" };
+                helloReply["statusEveryMs"] = StatusEveryMs;
                 int proto = FoxyJson.Int(h, "proto", 0, 0, 1000);
-                if (proto != Proto) hello2["warning"] = "proto_mismatch";
-                own.TryAdd(FoxyJson.Stringify(hello2));
+                if (proto != Proto) helloReply["warning"] = "proto_mismatch";
+                own.TryAdd(FoxyJson.Stringify(helloReply));
                 // A new authenticated client replaces the old one. The old socket is closed and
                 // its loop ends through its own finally.
                 lock (swapLock)

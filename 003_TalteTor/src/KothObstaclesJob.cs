@@ -33,12 +33,12 @@ namespace TalteTor
             // Returning false keeps the job stepping on later ticks until every model has loaded
             // or timed out.
             if (!obs.Step()) return false;                 // siguiendo descargando el bucle (tickets del motor)
-            GTA.Ped pl0 = mod.Player();
+            GTA.Ped me = mod.Player();
             // The ramp takes a count of 1 to 10 (default 3) with RampCap as its limit, placed
             // around the player. With no player it passes Vector3.Zero and false. The hill takes 1
             // to 20 (default 5).
             int added = forRamp ? g.AddObstacles(obs.Models, FoxyJson.Int(Req.Params, "count", 3, 1, 10), RampCap,
-                                       pl0 != null ? FoxyMod.PosOf(pl0) : Vector3.Zero, pl0 != null)
+                                       me != null ? FoxyMod.PosOf(me) : Vector3.Zero, me != null)
                                 : g.AddObstacles(obs.Models, FoxyJson.Int(Req.Params, "count", 5, 1, 20));
             obs.Release();
             mod.Reply(this, new Dictionary<string, object> { { "added", added }, { "total", g.ObstacleCount }, { "name", added + " obstáculos en la rampa" } });

@@ -152,8 +152,8 @@ namespace TalteTor {
 			if (car == null || !car.Exists() || car.IsDead || cur == null || cur.Handle != car.Handle) return false;
 			// car.Speed is in m/s, so the requested km/h is divided by 3.6 and the result is
 			// capped at 140 m/s. Example: 30 m/s plus 100 km/h gives about 57.8 m/s.
-			float kmh2 = Math.Min(140f, Math.Max(0f, car.Speed) + kmh / 3.6f);
-			Function.Call(Hash.SET_VEHICLE_FORWARD_SPEED, car.Handle, kmh2);
+			float speed = Math.Min(140f, Math.Max(0f, car.Speed) + kmh / 3.6f);
+			Function.Call(Hash.SET_VEHICLE_FORWARD_SPEED, car.Handle, speed);
 			try {
 				// Only vehicles that have a rocket boost fire it. A failure here is logged, but
 				// the speed push above has already been applied.

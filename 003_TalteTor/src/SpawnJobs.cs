@@ -627,14 +627,14 @@ namespace TalteTor
             // Measuring stops after 600 ms. It also stops at once if game time now reads lower
             // than at spawn, so a reset clock cannot keep the job waiting.
             bool fin = Game.GameTime - spawnedAt >= OrientTriesMs || Game.GameTime < spawnedAt;
-            bool oriented2 = Orient(fin);
-            if (!oriented2 && !fin)
+            bool measured = Orient(fin);
+            if (!measured && !fin)
                 return false;
-            if (!oriented2)
+            if (!measured)
                 mod.Log("spawn_ramp: no se pudo medir la subida de la rampa (queda como nacio)");
             var r = new Dictionary<string, object>();
             r["model"] = ramp.Model.Hash;
-            r["oriented"] = oriented2;
+            r["oriented"] = measured;
             r["inAir"] = inAir;
             mod.Reply(this, r);
             return true;
