@@ -28,7 +28,7 @@ namespace TalteTor
             { mod.Fail(Req, "in_mission", "Hay una mision activa"); Cancel(mod); return true; }
 
             KothGame g = mod.Koth;
-            // 1) Carga con respaldo: se prueba cada modelo de pieza hasta que uno cargue
+            // Carga con respaldo: se prueba cada modelo de pieza hasta que uno cargue
             while (!built)
             {
                 // A new candidate is chosen only after the previous one timed out or UseModel
