@@ -1053,14 +1053,14 @@ static class FoxyMk64 {
         }
         Log("FoxyMK64 " + VERSION + " abierto. Ultima orden hecha: " + filaHecho);
 
-        DateTime ultimaMira = DateTime.MinValue, proximoIntento = DateTime.MinValue;
+        DateTime ultimaMira = DateTime.MinValue, ultimoIntento = DateTime.MinValue;
         while (!salir) {
             DateTime ahora = DateTime.UtcNow;
             try {
                 // While disconnected, a connection attempt is made every 2 s. While connected,
                 // Conectar runs every 1 s to notice that the game has closed.
-                if ((juego == IntPtr.Zero ? (ahora - proximoIntento).TotalSeconds >= 2 : (ahora - proximoIntento).TotalSeconds >= 1)) {
-                    proximoIntento = ahora;
+                if ((juego == IntPtr.Zero ? (ahora - ultimoIntento).TotalSeconds >= 2 : (ahora - ultimoIntento).TotalSeconds >= 1)) {
+                    ultimoIntento = ahora;
                     Conectar();
                 }
                 LeerEstado();
