@@ -654,28 +654,28 @@ static class FoxyMk64 {
             throw new ErrorJuego("esta pista no tiene camino para teletransportar");
         // The point is clamped to 1..cuenta-2. For example, with cuenta = 400 and q = 390,
         // "adelante 25" lands on 398, and with q = 10, "atras 25" lands on 1.
-        int q2 = hacia == "adelante" ? Math.Min(cuenta - 2, q + puntos) : Math.Max(1, q - puntos);
+        int destino = hacia == "adelante" ? Math.Min(cuenta - 2, q + puntos) : Math.Max(1, q - puntos);
         // Clamping can leave the point where it was, for example "adelante" from 398. That is
         // reported as an error, not as a jump of zero.
-        if (q2 == q) throw new ErrorJuego("el piloto esta pegado a la meta: no hay hacia donde saltar");
-        byte[] dst = Leer(punto + q2 * 8, 6);
+        if (destino == q) throw new ErrorJuego("el piloto esta pegado a la meta: no hay hacia donde saltar");
+        byte[] dst = Leer(punto + destino * 8, 6);
         // Each track point takes 8 bytes, of which the first 6 are three int16 values. The middle
         // one goes into the Y slot of the position.
-        float dx = BitConverter.ToInt16(dst, 0), dz = BitConverter.ToInt16(dst, 2), dy = BitConverter.ToInt16(dst, 4);
+        float dx = BitConverter.ToInt16(dst, 0), dy = BitConverter.ToInt16(dst, 2), dz = BitConverter.ToInt16(dst, 4);
         long psj = Piloto(0);
         float y0 = F32(psj + P_POS + 4);
         byte[] v = new byte[12];
         Buffer.BlockCopy(BitConverter.GetBytes(dx), 0, v, 0, 4);
         // The player is put 12 units above the track point.
-        Buffer.BlockCopy(BitConverter.GetBytes(dz + 12), 0, v, 4, 4); // un poco mas alto que el punto
-        Buffer.BlockCopy(BitConverter.GetBytes(dy), 0, v, 8, 4);
+        Buffer.BlockCopy(BitConverter.GetBytes(dy + 12), 0, v, 4, 4); // un poco mas alto que el punto
+        Buffer.BlockCopy(BitConverter.GetBytes(dz), 0, v, 8, 4);
         // Velocity is cleared before the position is written. The old position and the current
         // position both get the same value.
         Escribir(psj + P_VEL, new byte[12]); // la velocidad se pone a cero
         Escribir(psj + P_OLDPOS, v);
         Escribir(psj + P_POS, v);
-        return "del punto " + q + " al " + q2 + " de " + cuenta + " (" + dx.ToString(INV) + ", " + dz.ToString(INV)
-            + ", " + dy.ToString(INV) + "; altura antes " + y0.ToString("0.0", INV) + ")";
+        return "del punto " + q + " al " + destino + " de " + cuenta + " (" + dx.ToString(INV) + ", " + dy.ToString(INV)
+            + ", " + dz.ToString(INV) + "; altura antes " + y0.ToString("0.0", INV) + ")";
     }
     // Pone al piloto 1 delante del primero que sigue corriendo, o detras del ultimo.
     static string Puesto(string cual) {
