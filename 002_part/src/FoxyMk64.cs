@@ -687,32 +687,32 @@ static class FoxyMk64 {
         int miRango = I32(basa + G_RANK_BY_PLAYER);
         int vueltaMia = I32(basa + G_LAPS);
         bool elPrimero = cual == "primero";
-        int on = -1; // se mueve a un rival que sigue corriendo
+        int rival = -1; // se mueve a un rival que sigue corriendo
         if (elPrimero) {
             if (miRango == 0) return "el piloto ya va primero: no se hace nada";
             int g;
-            for (r = 0; r < 8 && on < 0; r++) {
+            for (r = 0; r < 8 && rival < 0; r++) {
                 // This finds the best-placed rival with fewer than 3 laps. The test g > 0 skips
                 // player 0.
                 g = I16(basa + G_PLAYER_BY_RANK + r * 2);
-                if (g > 0 && g < 8 && rivales.Contains(g) && I32(basa + G_LAPS + g * 4) < 3) on = g;
+                if (g > 0 && g < 8 && rivales.Contains(g) && I32(basa + G_LAPS + g * 4) < 3) rival = g;
             }
-            if (on < 0) throw new ErrorJuego("todos los rivales ya terminaron la carrera");
+            if (rival < 0) throw new ErrorJuego("todos los rivales ya terminaron la carrera");
             // If even the best rival still racing is behind player 0, nothing is moved.
-            if (I32(basa + G_RANK_BY_PLAYER + on * 4) > miRango) return "el piloto ya va delante de todos los que siguen corriendo: no se hace nada";
+            if (I32(basa + G_RANK_BY_PLAYER + rival * 4) > miRango) return "el piloto ya va delante de todos los que siguen corriendo: no se hace nada";
         } else {
             // The last place index is the number of existing players minus 1. For example, with 8
             // players, place 7 is last.
             if (miRango >= rivales.Count - 1) return "el piloto ya va ultimo: no se hace nada";
             int ultimo = I16(basa + G_PLAYER_BY_RANK + (rivales.Count - 1) * 2);
             if (ultimo <= 0 || ultimo > 7 || !rivales.Contains(ultimo)) throw new ErrorJuego("no encontre al ultimo");
-            on = ultimo;
+            rival = ultimo;
         }
-        int posIdx = U16(basa + G_PATHINDEX + on * 2);
+        int posIdx = U16(basa + G_PATHINDEX + rival * 2);
         if (posIdx > 3) throw new ErrorJuego("camino de pista no valido");
         int cuenta = U16(basa + G_PATHCOUNT + posIdx * 2);
-        int q = U16(basa + G_NEAREST + on * 2);
-        int vueltaO = I32(basa + G_LAPS + on * 4);
+        int q = U16(basa + G_NEAREST + rival * 2);
+        int vueltaO = I32(basa + G_LAPS + rival * 4);
         long punto = I64(basa + G_TRACKPATHS + posIdx * 8);
         if (cuenta < 0x14 || cuenta > 5000 || q >= cuenta || punto == 0)
             throw new ErrorJuego("esta pista no tiene camino para mover al piloto");
@@ -744,14 +744,14 @@ static class FoxyMk64 {
         byte[] lado = Leer(punto + destino * 8, 6);
         byte[] propio = Leer(punto + q * 8, 6);
         long psj = Piloto(0);
-        long pj = Piloto(on);
+        long pj = Piloto(rival);
         // la altura se corre lo que cambia de un punto de pista al otro, con tope
-        float rotY = BitConverter.ToInt16(lado, 2) - BitConverter.ToInt16(propio, 2);
+        float cambioAltura = BitConverter.ToInt16(lado, 2) - BitConverter.ToInt16(propio, 2);
         // The height change between the two track points is capped at ±40, and 4 more units are
         // added on top.
-        rotY = Math.Max(-40, Math.Min(40, rotY));
+        cambioAltura = Math.Max(-40, Math.Min(40, cambioAltura));
         float qx = F32(pj + P_POS) + BitConverter.ToInt16(lado, 0) - BitConverter.ToInt16(propio, 0);
-        float qy = F32(pj + P_POS + 4) + rotY + 4;
+        float qy = F32(pj + P_POS + 4) + cambioAltura + 4;
         float qz = F32(pj + P_POS + 8) + BitConverter.ToInt16(lado, 4) - BitConverter.ToInt16(propio, 4);
         byte[] pos = new byte[12];
         Buffer.BlockCopy(BitConverter.GetBytes(qx), 0, pos, 0, 4);
@@ -780,7 +780,7 @@ static class FoxyMk64 {
         WF(basa + G_COMPLETION, vueltaO + pctVuelta);
         // The points passed are lap × points per path + target. For example, 1 × 400 + 200 = 600.
         W32(basa + G_TRAVERSED, vueltaO * cuenta + destino);
-        return (elPrimero ? "delante" : "detras") + " del piloto " + on + " (iba en el puesto " + (miRango + 1)
+        return (elPrimero ? "delante" : "detras") + " del piloto " + rival + " (iba en el puesto " + (miRango + 1)
              + " de " + rivales.Count + "; vuelta " + vueltaMia + " -> " + vueltaO + ", punto " + destino + " de " + cuenta
              + ", el rival en el " + q + ")" + nota;
     }
