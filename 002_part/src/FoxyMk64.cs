@@ -854,10 +854,10 @@ static class FoxyMk64 {
                 return Puesto(t);
             case "teletransporte":
                 if (t != "atras" && t != "adelante") throw new ErrorJuego("teletransporte: atras o adelante");
-                int n2;
+                int puntos;
                 // The default is 25 points, then clamped to 5..80.
-                if (!int.TryParse(n, out n2)) n2 = 25;
-                return Teletransporte(t, Math.Max(5, Math.Min(80, n2)));
+                if (!int.TryParse(n, out puntos)) puntos = 25;
+                return Teletransporte(t, Math.Max(5, Math.Min(80, puntos)));
             default:
                 throw new ErrorJuego("accion desconocida: " + accion);
         }
