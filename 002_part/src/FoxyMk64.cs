@@ -1021,7 +1021,7 @@ static class FoxyMk64 {
         bool creada;
         // A named mutex allows only one instance per session. The first process holds it until it
         // exits.
-        Mutex puesto = new Mutex(true, "FoxyLiveTools-FoxyMK64", out creada);
+        Mutex mutex = new Mutex(true, "FoxyLiveTools-FoxyMK64", out creada);
         if (!creada) { Console.Error.WriteLine("FoxyMK64 ya esta abierto."); return 3; }
 
         try { Directory.CreateDirectory(carpeta); }
@@ -1088,7 +1088,7 @@ static class FoxyMk64 {
         Log("FoxyMK64 cerrado.");
         // This keeps the mutex reachable until this point, so it is not collected and released
         // while the loop is still running.
-        GC.KeepAlive(puesto);
+        GC.KeepAlive(mutex);
         return 0;
     }
 
