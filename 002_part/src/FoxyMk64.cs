@@ -818,8 +818,8 @@ static class FoxyMk64 {
             case "estrella": Disparar(0, TR_ESTRELLA); if (t != "") {int s = Segundos(t, 10); Repetir(0, TR_ESTRELLA, EF_ESTRELLA, s); return "estrella " + s + " s";} return "estrella";
             case "superturbo":
                 {int s = Segundos(t, 10); Disparar(0, TR_HONGO); Repetir(0, TR_HONGO, EF_TURBO, s); return "turbo seguido " + s + " s";}
-            case "rapido": { int s = Segundos(t, APLASTAR_ESPERA_SEG); Velocidad(0, 1.5f, s); return "velocidad maxima x1.5 " + s + " s"; }
-            case "lento": { int s = Segundos(t, APLASTAR_ESPERA_SEG); Velocidad(0, 0.5f, s); return "velocidad maxima x0.5 " + s + " s"; }
+            case "rapido": { int s = Segundos(t, 15); Velocidad(0, 1.5f, s); return "velocidad maxima x1.5 " + s + " s"; }
+            case "lento": { int s = Segundos(t, 15); Velocidad(0, 0.5f, s); return "velocidad maxima x0.5 " + s + " s"; }
             case "frenazo": {
                 long psj = Piloto(0);
                 Escribir(psj + P_VEL, new byte[12]);
@@ -832,7 +832,7 @@ static class FoxyMk64 {
                 if (t == "rapidos" || t == "lentos") {
                     // Rivals go to 1.4x, not the 1.5x used for player 0. The number of seconds is
                     // the second word.
-                    int s = Segundos(n, APLASTAR_ESPERA_SEG);
+                    int s = Segundos(n, 15);
                     foreach (int i in rivales) Velocidad(i, t == "rapidos" ? 1.4f : 0.5f, s);
                     return rivales.Count + " rivales " + t + " " + s + " s";
                 }
